@@ -14,10 +14,7 @@ using System.Linq;
 using System.Threading;
 using MonoDroid.ActionBarSample;
 using Android.Util;
-using Android.Hardware;
 using Android.Media;
-using Android.Graphics.Drawables;
-using Android.Views.InputMethods;
 using Android.Graphics;
 using RemoteViewer.Protocol;
 

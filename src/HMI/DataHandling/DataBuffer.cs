@@ -536,7 +536,7 @@ namespace HMI.DataHandling
 			}
 			if (!this.ReorderBytes(bytes, byteOrder))
 			{
-				throw new Exception("Cannot DecodeUlong: Invalid ByteOrder specified");
+				throw new Exception("Cannot DecodeDouble: Invalid ByteOrder specified");
 			}
 			return BitConverter.ToDouble(bytes, 0);
 		}

@@ -4,7 +4,6 @@ namespace HMI.Utils
 {
     using Android.Content;
     using Android.OS;
-    using Zallanex.HMI.Net;
 
     public class AirDiscoveryManager : DiscoveryManager
     {

@@ -441,6 +441,21 @@ namespace HMI.Utils
             pHeap[x] = pHeap[y];
             pHeap[y] = temp;
         }
+
+        /// <summary>
+        /// Returns the index of the node that the queue serves first: the smaller key in a min-heap,
+        /// the larger key in a max-heap. On a tie x is returned.
+        /// </summary>
+        /// <param name="pHeap"></param>
+        /// <param name="x"></param>
+        /// <param name="y"></param>
+        private int GetHigherPriority(List<PriorityNode<K, V>> pHeap, int x, int y)
+        {
+            int result = pHeap[y].Key.CompareTo(pHeap[x].Key);
+            if (result == 0)
+                return x;
+            return ((result < 0) ^ this.DescendingKeyOrder) ? y : x;
+        }
         #endregion
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using Android.Content;
 using Android.Graphics;
-using Android.Graphics.Drawables;
 using Android.Util;
 using Android.Views;
 using Android.Views.Animations;
