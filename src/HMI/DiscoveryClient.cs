@@ -12,8 +12,6 @@ using System.Json;
 
 namespace HMI
 {
-	public delegate void DiscoveryCompleteHandler(object sender, DiscoveryCompleteEventArgs e);
-
 	public class DiscoveryClient
 	{
 	    private const int V01_QUERY_LENGTH = 6;
@@ -36,6 +34,11 @@ namespace HMI
 		private readonly object mutex = new object();
 
 		public bool IsDiscoveryInProgress;
+
+		/// <summary>
+		/// Where the query is sent; runs on this machine point it at 127.0.0.1.
+		/// </summary>
+		public static IPAddress QueryAddress = IPAddress.Broadcast;
 		
 		public DiscoveryClient()
 		{
@@ -123,7 +126,7 @@ namespace HMI
 					}
 
 					Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-					IPEndPoint endPointRemote = new IPEndPoint(IPAddress.Broadcast, 5001);
+					IPEndPoint endPointRemote = new IPEndPoint(QueryAddress, 5001);
 					IPEndPoint listenEndPoint = new IPEndPoint(ip, 0); // PORT 0 MEANS WE LET THE OPERATING SYSTEM ASSIGN US ONE
 					socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
 					socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
@@ -480,6 +483,7 @@ namespace HMI
 	public class RemoteApplication
 	{
 		public const string AIR_THUMBNAIL_FILENAME = "thumbnail_air.png";
+		public const ushort DEFAULT_PORT = 6002;
 
         [Serializable()]
         protected class DiscoveryInfo

@@ -95,7 +95,7 @@ namespace HMI.Utils
                 RemoteApplication stored = this.favoriteList.Find(item => app.Matches(item));
                 if (null != stored)
                 {
-                    stored.CopyDiscoveryInfo(ra);
+                    stored.CopyDiscoveryInfo(app);
                     matched = true;
                 }
             }

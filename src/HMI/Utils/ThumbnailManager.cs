@@ -176,7 +176,13 @@ namespace HMI.Utils
 
         private object GetThumbnailObject(RemoteApplication ra)
         {
-            return null;
+            ThumbnailCacheItem item;
+            lock (cacheList)
+            {
+                if (!cacheList.TryGetValue(ra.UniqueKey, out item))
+                    return null;
+            }
+            return RetrieveThumbnailFromCacheOrDisk(item);
         }
 
         /// <summary>
@@ -412,7 +418,7 @@ namespace HMI.Utils
                     bool reschedule = true;
                     try
                     {
-                        if (AttemptRefresh(info))
+                        if (AttemptRefresh(ref info))
                             reschedule = false;
                         // If false, the timestamp could not be retrieved, keep trying
                     }
@@ -439,8 +445,8 @@ namespace HMI.Utils
             }
 
             /// <summary>
-            /// A struct: AttemptRefresh gets a copy, so its RefreshInterval changes never reach the
-            /// info that UpdateThread reschedules. Retries keep the interval they were given.
+            /// A struct: AttemptRefresh takes it by reference, so the RefreshInterval it chooses is
+            /// the one that UpdateThread reschedules with.
             /// </summary>
             struct ThumbnailRefreshInfo
             {
@@ -451,7 +457,7 @@ namespace HMI.Utils
                 public int AttemptCount;
             }
 
-            private bool AttemptRefresh(ThumbnailRefreshInfo info)
+            private bool AttemptRefresh(ref ThumbnailRefreshInfo info)
             {
                 RemoteApplication ra = info.App;
                 ThumbnailCacheItem item = info.CacheItem;
@@ -537,7 +543,7 @@ namespace HMI.Utils
                 lastModified = null;
 
                 // Get the timestamp
-                HttpWebRequest hwr = new HttpWebRequest(ra.ThumbnailUrl);
+                HttpWebRequest hwr = (HttpWebRequest)WebRequest.Create(ra.ThumbnailUrl);
                 // The timeout is 1000 ms, so a slow server counts as FAIL and is retried rather
                 // than blocking the queue.
                 hwr.Timeout = 1000;

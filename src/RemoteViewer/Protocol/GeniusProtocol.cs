@@ -206,9 +206,11 @@ namespace RemoteViewer.Protocol
 		public void
 			ForceRefresh()
 		{
+			RefreshRequest request = new RefreshRequest();
+			SetupUpdateOrRefreshRequest(request);
 			lock (requests)
 			{
-				requests.Enqueue(new RefreshRequest());
+				requests.Enqueue(request);
 			}
 		}
 
