@@ -212,6 +212,18 @@ namespace RemoteViewer {
 			// aapt resource value: 0x7f020020
 			public const int warning = 2130837536;
 			
+			// aapt resource value: 0x7f020021
+			public const int favorites_nearby_refresh = 2130837537;
+			
+			// aapt resource value: 0x7f020022
+			public const int mobile_thumbnail = 2130837538;
+			
+			// aapt resource value: 0x7f020023
+			public const int star_unpressed = 2130837539;
+			
+			// aapt resource value: 0x7f020024
+			public const int vobutton = 2130837540;
+			
 			static Drawable() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 			}
@@ -468,6 +480,123 @@ namespace RemoteViewer {
 			// aapt resource value: 0x7f0b003a
 			public const int warningAgreementViewOnly = 2131427386;
 			
+			// aapt resource value: 0x7f0b0052
+			public const int WarningCancelButton = 2131427410;
+			
+			// aapt resource value: 0x7f0b0053
+			public const int WarningOkButton = 2131427411;
+			
+			// aapt resource value: 0x7f0b0054
+			public const int WarningViewOnlyButton = 2131427412;
+			
+			// aapt resource value: 0x7f0b0055
+			public const int button_privacy_notice = 2131427413;
+			
+			// aapt resource value: 0x7f0b0056
+			public const int button_upgrade = 2131427414;
+			
+			// aapt resource value: 0x7f0b0057
+			public const int checkbox_warning_checkbox = 2131427415;
+			
+			// aapt resource value: 0x7f0b0058
+			public const int edit_address = 2131427416;
+			
+			// aapt resource value: 0x7f0b0059
+			public const int edit_decription = 2131427417;
+			
+			// aapt resource value: 0x7f0b005a
+			public const int edit_port = 2131427418;
+			
+			// aapt resource value: 0x7f0b005b
+			public const int email_valid_password = 2131427419;
+			
+			// aapt resource value: 0x7f0b005c
+			public const int email_valid_username = 2131427420;
+			
+			// aapt resource value: 0x7f0b005d
+			public const int favorite_empty_list_text = 2131427421;
+			
+			// aapt resource value: 0x7f0b005e
+			public const int genius_remote_view = 2131427422;
+			
+			// aapt resource value: 0x7f0b005f
+			public const int genius_remote_view_image = 2131427423;
+			
+			// aapt resource value: 0x7f0b0060
+			public const int genius_remote_view_zoom_controls = 2131427424;
+			
+			// aapt resource value: 0x7f0b0061
+			public const int gridView_favorite = 2131427425;
+			
+			// aapt resource value: 0x7f0b0062
+			public const int gridView_nearby = 2131427426;
+			
+			// aapt resource value: 0x7f0b0063
+			public const int layout_privacy_notice = 2131427427;
+			
+			// aapt resource value: 0x7f0b0064
+			public const int layout_upgrade = 2131427428;
+			
+			// aapt resource value: 0x7f0b0065
+			public const int linearLayout_progress = 2131427429;
+			
+			// aapt resource value: 0x7f0b0066
+			public const int listview_discovery_list_thumbnail = 2131427430;
+			
+			// aapt resource value: 0x7f0b0067
+			public const int listview_discovery_list_title_1 = 2131427431;
+			
+			// aapt resource value: 0x7f0b0068
+			public const int listview_discovery_list_title_2 = 2131427432;
+			
+			// aapt resource value: 0x7f0b0069
+			public const int nearby_empty_list_text = 2131427433;
+			
+			// aapt resource value: 0x7f0b006a
+			public const int password = 2131427434;
+			
+			// aapt resource value: 0x7f0b006b
+			public const int progressBar_indicator = 2131427435;
+			
+			// aapt resource value: 0x7f0b006c
+			public const int settings_beep_when_touch = 2131427436;
+			
+			// aapt resource value: 0x7f0b006d
+			public const int settings_copyright = 2131427437;
+			
+			// aapt resource value: 0x7f0b006e
+			public const int settings_show_diagnosis = 2131427438;
+			
+			// aapt resource value: 0x7f0b006f
+			public const int settings_touch_visual_feedback = 2131427439;
+			
+			// aapt resource value: 0x7f0b0070
+			public const int settings_viewonly = 2131427440;
+			
+			// aapt resource value: 0x7f0b0071
+			public const int settings_wakelock = 2131427441;
+			
+			// aapt resource value: 0x7f0b0072
+			public const int tableLayout_diag = 2131427442;
+			
+			// aapt resource value: 0x7f0b0073
+			public const int textView_ColorMode = 2131427443;
+			
+			// aapt resource value: 0x7f0b0074
+			public const int textView_FrameRate = 2131427444;
+			
+			// aapt resource value: 0x7f0b0075
+			public const int textView_Resolution = 2131427445;
+			
+			// aapt resource value: 0x7f0b0076
+			public const int textView_errorMessage = 2131427446;
+			
+			// aapt resource value: 0x7f0b0077
+			public const int textView_message = 2131427447;
+			
+			// aapt resource value: 0x7f0b0078
+			public const int username = 2131427448;
+			
 			static Id() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 			}
@@ -516,6 +645,36 @@ namespace RemoteViewer {
 			
 			// aapt resource value: 0x7f03000c
 			public const int splash_activity_layout = 2130903052;
+			
+			// aapt resource value: 0x7f03000d
+			public const int Discovery = 2130903053;
+			
+			// aapt resource value: 0x7f03000e
+			public const int activity_genius_remote_view = 2130903054;
+			
+			// aapt resource value: 0x7f03000f
+			public const int connection_add_entry_dialog = 2130903055;
+			
+			// aapt resource value: 0x7f030010
+			public const int discovery_list_item_button = 2130903056;
+			
+			// aapt resource value: 0x7f030011
+			public const int discovery_list_item_custom = 2130903057;
+			
+			// aapt resource value: 0x7f030012
+			public const int email_validation_login_layout = 2130903058;
+			
+			// aapt resource value: 0x7f030013
+			public const int ixvivan_data_privacy = 2130903059;
+			
+			// aapt resource value: 0x7f030014
+			public const int login_dialog = 2130903060;
+			
+			// aapt resource value: 0x7f030015
+			public const int settings = 2130903061;
+			
+			// aapt resource value: 0x7f030016
+			public const int warning = 2130903062;
 			
 			static Layout() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
@@ -887,6 +1046,108 @@ namespace RemoteViewer {
 			// aapt resource value: 0x7f08005d
 			public const int warning_agreement_viewonly = 2131230813;
 			
+			// aapt resource value: 0x7f08006f
+			public const int add_entry = 2131230831;
+			
+			// aapt resource value: 0x7f080070
+			public const int add_to_favorites = 2131230832;
+			
+			// aapt resource value: 0x7f080071
+			public const int cancel = 2131230833;
+			
+			// aapt resource value: 0x7f080072
+			public const int company = 2131230834;
+			
+			// aapt resource value: 0x7f080073
+			public const int connection_after_timeout = 2131230835;
+			
+			// aapt resource value: 0x7f080074
+			public const int connection_error = 2131230836;
+			
+			// aapt resource value: 0x7f080075
+			public const int disabled_remote_access = 2131230837;
+			
+			// aapt resource value: 0x7f080076
+			public const int edit_entry = 2131230838;
+			
+			// aapt resource value: 0x7f080077
+			public const int entry_exists = 2131230839;
+			
+			// aapt resource value: 0x7f080078
+			public const int failed_connection_title = 2131230840;
+			
+			// aapt resource value: 0x7f080079
+			public const int incorrect_credentials = 2131230841;
+			
+			// aapt resource value: 0x7f08007a
+			public const int insufficient_rights = 2131230842;
+			
+			// aapt resource value: 0x7f08007b
+			public const int invalid_port_number = 2131230843;
+			
+			// aapt resource value: 0x7f08007c
+			public const int invalid_protocol_version = 2131230844;
+			
+			// aapt resource value: 0x7f08007d
+			public const int login = 2131230845;
+			
+			// aapt resource value: 0x7f08007e
+			public const int login_btn_title = 2131230846;
+			
+			// aapt resource value: 0x7f08007f
+			public const int max_connections = 2131230847;
+			
+			// aapt resource value: 0x7f080080
+			public const int nearby_list_empty_title = 2131230848;
+			
+			// aapt resource value: 0x7f080081
+			public const int nearby_list_populating_title = 2131230849;
+			
+			// aapt resource value: 0x7f080082
+			public const int nearby_scan_title = 2131230850;
+			
+			// aapt resource value: 0x7f080083
+			public const int network_error_title = 2131230851;
+			
+			// aapt resource value: 0x7f080084
+			public const int network_lost_title = 2131230852;
+			
+			// aapt resource value: 0x7f080085
+			public const int network_timeout_title = 2131230853;
+			
+			// aapt resource value: 0x7f080086
+			public const int ok = 2131230854;
+			
+			// aapt resource value: 0x7f080087
+			public const int protocol_error = 2131230855;
+			
+			// aapt resource value: 0x7f080088
+			public const int protocol_error1 = 2131230856;
+			
+			// aapt resource value: 0x7f080089
+			public const int remove = 2131230857;
+			
+			// aapt resource value: 0x7f08008a
+			public const int settings = 2131230858;
+			
+			// aapt resource value: 0x7f08008b
+			public const int update_available = 2131230859;
+			
+			// aapt resource value: 0x7f08008c
+			public const int update_available_body = 2131230860;
+			
+			// aapt resource value: 0x7f08008d
+			public const int view_only_msg = 2131230861;
+			
+			// aapt resource value: 0x7f08008e
+			public const int viewonly_setting = 2131230862;
+			
+			// aapt resource value: 0x7f08008f
+			public const int waiting_connection = 2131230863;
+			
+			// aapt resource value: 0x7f080090
+			public const int warning_checkbox = 2131230864;
+			
 			static String() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 			}
@@ -914,6 +1175,9 @@ namespace RemoteViewer {
 			
 			// aapt resource value: 0x7f090005
 			public const int PreLoginDialogTheme = 2131296261;
+			
+			// aapt resource value: 0x7f090006
+			public const int Theme_NoTitle = 2131296262;
 			
 			static Style() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
