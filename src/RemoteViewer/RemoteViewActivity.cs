@@ -14,6 +14,7 @@ using Android.Media;
 using HMI.Utils;
 using RemoteViewer.Protocol;
 using System.Diagnostics;
+using Activity = Android.App.Activity;
 
 namespace RemoteViewer
 {

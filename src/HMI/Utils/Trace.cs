@@ -2,7 +2,7 @@ using System;
 
 namespace HMI.Utils
 {
-    class Trace
+    public class Trace
     {
         /// <summary>
         /// Levels are cumulative: a call prints when the current level is at or above its own
