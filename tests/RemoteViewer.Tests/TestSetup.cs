@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Android.Host;
+using HMI.Utils;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RemoteViewer.Tests
+{
+    /// <summary>
+    /// One Android stand-in device per test process, with its own data folder. The HMI managers
+    /// are singletons whose file paths are fixed on first use, so tests reset them instead.
+    /// </summary>
+    public static class TestSetup
+    {
+        /// <summary>
+        /// The process's data folder: files/, cache/ and shared_prefs/ live below it.
+        /// </summary>
+        public static readonly string DataDir = Directory.CreateDirectory(
+            Path.Combine(Path.GetTempPath(), "rvtests-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        private static readonly object deviceLock = new object();
+
+        static TestSetup()
+        {
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                try { Directory.Delete(DataDir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            };
+        }
+
+        public static void EnsureDevice()
+        {
+            lock (deviceLock)
+            {
+                if (Device.Current == null)
+                    new Device(DataDir);
+            }
+        }
+
+        /// <summary>
+        /// Deletes what the app stored and resets the singletons, as on a fresh install.
+        /// </summary>
+        public static void ResetApp()
+        {
+            Restart();
+            foreach (string sub in new[] { "files", "cache", "shared_prefs" })
+            {
+                DirectoryInfo dir = Directory.CreateDirectory(Path.Combine(DataDir, sub));
+                foreach (FileInfo f in dir.GetFiles())
+                    f.Delete();
+                foreach (DirectoryInfo d in dir.GetDirectories())
+                    d.Delete(true);
+            }
+        }
+
+        /// <summary>
+        /// Resets the singletons but keeps the files, as when the app is started again.
+        /// </summary>
+        public static void Restart()
+        {
+            EnsureDevice();
+            var thumbs = (ThumbnailManager)Instance(typeof(ThumbnailManager)).GetValue(null);
+            if (thumbs != null)
+                thumbs.StopUpdates();
+            var discovery = (AirDiscoveryManager)Instance(typeof(AirDiscoveryManager)).GetValue(null);
+            if (discovery != null)
+                discovery.StopDiscovery();
+            foreach (Type t in new[] { typeof(AirFavoritesManager), typeof(AirDiscoveryManager),
+                typeof(AirPreferenceManager), typeof(ThumbnailManager) })
+                Instance(t).SetValue(null, null);
+        }
+
+        private static FieldInfo Instance(Type t)
+        {
+            return t.GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
+        }
+    }
+}
