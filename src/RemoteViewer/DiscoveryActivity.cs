@@ -1058,7 +1058,7 @@ namespace RemoteViewer
             private void refreshTextViewVisibility()
             {
                 // Hide when there are favorites to render
-                if (Count > 0)
+                if (favList.Count > 0)
                     mActivity.favoriteEmptyTextView.Visibility = ViewStates.Gone;
                 // Display when favorites are empty
                 else
@@ -1203,7 +1203,7 @@ namespace RemoteViewer
             private void refreshTextViewVisibility()
             {
                 // Hide nearbyAdapter instructions if there is at least one result
-                if (this.Count > 0)
+                if (mApplicationServerList.Count > 0)
                 {
                     mActivity.nearbyEmptyTextView.Visibility = ViewStates.Gone;
                 }
