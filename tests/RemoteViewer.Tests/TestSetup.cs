@@ -24,6 +24,8 @@ namespace RemoteViewer.Tests
 
         static TestSetup()
         {
+            // Discovery queries go to this machine, never to the broadcast address.
+            HMI.DiscoveryClient.QueryAddress = System.Net.IPAddress.Loopback;
             AppDomain.CurrentDomain.ProcessExit += (s, e) =>
             {
                 try { Directory.Delete(DataDir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
@@ -70,6 +72,32 @@ namespace RemoteViewer.Tests
             foreach (Type t in new[] { typeof(AirFavoritesManager), typeof(AirDiscoveryManager),
                 typeof(AirPreferenceManager), typeof(ThumbnailManager) })
                 Instance(t).SetValue(null, null);
+        }
+
+        /// <summary>
+        /// Ends the app on the current device, then starts it again on a new device with the same
+        /// data folder (emptied first when fresh), as a user starting the app would.
+        /// </summary>
+        public static Device StartApp(bool fresh = false, int width = 1280, int height = 800)
+        {
+            StopApp();
+            if (fresh)
+                ResetApp();
+            else
+                Restart();
+            var device = new Device(DataDir, width, height);
+            device.Start(typeof(RemoteViewerApplication).Assembly);
+            return device;
+        }
+
+        /// <summary>
+        /// Backs out of every dialog and activity, so the app's screens stop their work.
+        /// </summary>
+        public static void StopApp()
+        {
+            Device device = Device.Current;
+            for (int i = 0; device != null && i < 20 && device.TopActivity != null; i++)
+                device.Back();
         }
 
         private static FieldInfo Instance(Type t)
