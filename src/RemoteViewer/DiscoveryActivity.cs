@@ -989,6 +989,7 @@ namespace RemoteViewer
             base.OnResume();
             mDiscoveryManager.DiscoveryComplete += discoveryComplete;
             mDiscoveryManager.DiscoveryListUpdate += discoveryUpdate;
+            nearbyAdapter.NotifyDataSetChanged(); // panels that answered before the handler was added
             mFavoriteManager.FavoriteListUpdate += favoriteUpdate;
             mThumbnailManager.ThumbnailUpdated += thumbnailUpdate;
 
