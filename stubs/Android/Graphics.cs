@@ -184,7 +184,6 @@ namespace Android.Graphics
 			b.position += Pixels.Length;
 		}
 
-		/// <summary>The colour at (x, y) as an ARGB int.</summary>
 		/// <summary>The pixels as R,G,B,A bytes, converting Rgb565's 5/6/5 bits to 8.</summary>
 		internal byte[] ToRgba()
 		{

@@ -387,12 +387,24 @@ namespace Android.Host
 			return v;
 		}
 
-		/// <summary>An adapter view's item at pos, a zoom control's in (0) or out (1) button, or else the view's click. Disabled views ignore taps.</summary>
+		/// <summary>
+		/// An adapter view's item at pos, a zoom control's in (0) or out (1) button, or else the
+		/// view's click; for other views pos picks the pos-th shown view with this id (0-based, tree
+		/// order). Disabled views ignore taps.
+		/// </summary>
 		public void Tap(string id, int pos = -1)
 		{
 			Act(() =>
 			{
 				View v = FindShown(id);
+				if (pos >= 0 && !(v is AdapterView) && !(v is ZoomControls))
+				{
+					Dialog d = TopDialogNow();
+					v = (d != null ? d.Roots : new View[] { v.RootView }).SelectMany(All)
+						.Where(x => x.Id == v.Id && Shown(x)).ElementAtOrDefault(pos)
+						?? throw new InvalidOperationException("No shown view " + id + " at " + pos);
+					pos = -1;
+				}
 				if (!v.Enabled)
 					return;
 				if (pos >= 0 && v is AdapterView av)
@@ -403,8 +415,6 @@ namespace Android.Host
 						throw new ArgumentOutOfRangeException(nameof(pos), "A zoom control has 0 (in) and 1 (out)");
 					z.PressZoom(pos == 0);
 				}
-				else if (pos >= 0)
-					throw new InvalidOperationException(id + " has no items");
 				else
 					v.PerformClick();
 			});
@@ -481,9 +491,10 @@ namespace Android.Host
 
 		/// <summary>
 		/// Fingers on a view: down, down2 (a second finger at x2,y2), move, up2, up. Id "-" is the
-		/// activity itself; a view gets its Touch event if subscribed, else OnTouchEvent.
+		/// activity itself; a view gets its Touch event if subscribed, else OnTouchEvent. Every
+		/// finger presses with pressure (0..1).
 		/// </summary>
-		public void Touch(string id, string action, float x, float y, float x2 = 0, float y2 = 0)
+		public void Touch(string id, string action, float x, float y, float x2 = 0, float y2 = 0, float pressure = 1f)
 		{
 			Act(() =>
 			{
@@ -524,7 +535,7 @@ namespace Android.Host
 					default:
 						throw new ArgumentException("Touch action is down, move, up, down2 or up2, not " + action);
 				}
-				var e = new MotionEvent(a, pointers.ToArray());
+				var e = new MotionEvent(a, pointers.ToArray(), pressure);
 				if (action == "up2")
 					pointers.RemoveAt(1);
 				if (action == "up")
@@ -569,6 +580,12 @@ namespace Android.Host
 		public List<string> Drawn(string id)
 		{
 			return RunOnUi(() => Find(id).Drawn?.Calls.ToList() ?? new List<string>());
+		}
+
+		/// <summary>The same for a view that has no id, such as one the caller added to a window.</summary>
+		public List<string> Drawn(View view)
+		{
+			return RunOnUi(() => view.Drawn?.Calls.ToList() ?? new List<string>());
 		}
 
 		#endregion
@@ -632,7 +649,7 @@ namespace Android.Host
 
 		static string Esc(string s) { return (s ?? "").Replace("\n", "\\n"); }
 
-		/// <summary>One line per view (class, id, text, state, image); children of hidden views are left out. A depth of 0 skips the window's own frame.</summary>
+		/// <summary>One line per view (class, id, text, state, held rotation, image); children of hidden views are left out. A depth of 0 skips the window's own frame.</summary>
 		static void Describe(StringBuilder sb, View v, int depth)
 		{
 			if (depth > 0)
@@ -651,6 +668,8 @@ namespace Android.Host
 					sb.Append(" disabled");
 				if (v is CompoundButton c && c.Checked)
 					sb.Append(" checked");
+				if (v.Animation is Android.Views.Animations.RotateAnimation ra && ra.FillAfter)
+					sb.Append(string.Format(System.Globalization.CultureInfo.InvariantCulture, " rotated {0} about {1},{2}", ra.ToDegrees, ra.PivotX, ra.PivotY));
 				if (v is ZoomControls z)
 					sb.Append(z.ZoomInEnabled ? "" : " zoom-in-disabled").Append(z.ZoomOutEnabled ? "" : " zoom-out-disabled");
 				if (v is ImageView i && i.ImageBitmap != null)

@@ -73,7 +73,8 @@ namespace Android.Views.Animations
 
 	public class RotateAnimation : Animation
 	{
-		public RotateAnimation(float fromDegrees, float toDegrees, float pivotX, float pivotY) { }
+		internal readonly float ToDegrees, PivotX, PivotY;
+		public RotateAnimation(float fromDegrees, float toDegrees, float pivotX, float pivotY) { ToDegrees = toDegrees; PivotX = pivotX; PivotY = pivotY; }
 	}
 }
 
@@ -91,7 +92,8 @@ namespace Android.Views
 	public sealed class MotionEvent : Java.Lang.Object
 	{
 		readonly (int id, float x, float y)[] pointers;
-		internal MotionEvent(MotionEventActions action, (int id, float x, float y)[] pointers) { Action = action; this.pointers = pointers; }
+		readonly float pressure;
+		internal MotionEvent(MotionEventActions action, (int id, float x, float y)[] pointers, float pressure = 1f) { Action = action; this.pointers = pointers; this.pressure = pressure; }
 
 		public MotionEventActions Action { get; }
 		public MotionEventActions ActionMasked { get { return Action & MotionEventActions.Mask; } }
@@ -101,8 +103,8 @@ namespace Android.Views
 		public float GetY(int pointerIndex) { return pointers[pointerIndex].y; }
 		public int GetPointerId(int pointerIndex) { return pointers[pointerIndex].id; }
 		public int FindPointerIndex(int pointerId) { return Array.FindIndex(pointers, p => p.id == pointerId); }
-		/// <summary>Every finger presses with 1.0.</summary>
-		public float GetPressure(int pointerIndex) { return pointers[pointerIndex].id >= 0 ? 1f : 0f; }
+		/// <summary>Every finger presses with the pressure the host gave (1.0 unless said).</summary>
+		public float GetPressure(int pointerIndex) { return pointers[pointerIndex].id >= 0 ? pressure : 0f; }
 	}
 
 	public interface IViewParent : Android.Runtime.IJavaObject { }

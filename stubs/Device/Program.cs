@@ -11,7 +11,7 @@ namespace Device
 {
 	public static class Program
 	{
-		const string Usage = "actions: tap ID [POS] | longpress ID POS | type ID TEXT | check ID | button TEXT | item N | touch ID down|move|up|down2|up2 X Y [X2 Y2] | back | wait MS | show | save ID FILE.png | quit";
+		const string Usage = "actions: tap ID [POS: an adapter view's item, a zoom control's in 0/out 1, else the POS-th shown ID from 0] | longpress ID POS | type ID TEXT | check ID | button TEXT | item N | touch ID down|move|up|down2|up2 X Y [X2 Y2] | back | wait MS | show | save ID FILE.png | quit";
 
 		public static int Main(string[] args)
 		{
