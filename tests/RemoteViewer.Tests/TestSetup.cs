@@ -100,6 +100,62 @@ namespace RemoteViewer.Tests
                 device.Back();
         }
 
+        /// <summary>
+        /// Starts the app, skips the splash screen by a touch and accepts the privacy notice when
+        /// it shows, so the discovery screen is on top.
+        /// </summary>
+        public static Device StartDiscovery(bool fresh = false)
+        {
+            Device device = StartApp(fresh);
+            device.Touch("-", "down", 1, 1);
+            if (!device.WaitUntil(() => device.TopActivity is DiscoveryActivity, 5000))
+                throw new TimeoutException("The discovery screen did not open");
+            if (device.TopDialog != null)
+                device.Button("Accept");
+            return device;
+        }
+
+        /// <summary>
+        /// Whether the screen, as the Device prints it, has this line (indentation aside).
+        /// </summary>
+        public static bool Shows(Device device, string line)
+        {
+            return Array.Exists(device.Show().Split('\n'), l => l.Trim() == line);
+        }
+
+        /// <summary>
+        /// A started panel stand-in on free TCP and HTTP ports; stop it in a finally block.
+        /// </summary>
+        public static Panel.PanelServer StartPanel(Panel.PanelOptions options = null)
+        {
+            options = options ?? new Panel.PanelOptions();
+            options.Port = 0;
+            options.HttpPort = 0;
+            var panel = new Panel.PanelServer(options);
+            panel.Start();
+            return panel;
+        }
+
+        /// <summary>
+        /// Starts the app afresh, sets the preferences, adds the panel on this port of 127.0.0.1 as
+        /// a favourite and taps it, then waits until the remote view is on top.
+        /// </summary>
+        public static Device ConnectRemoteView(int port, Action<AirPreferenceManager> preferences = null)
+        {
+            Device device = StartDiscovery(fresh: true);
+            if (preferences != null)
+                preferences(AirPreferenceManager.Instance);
+            device.Tap("gridView_favorite", 0);
+            device.Type("edit_decription", "Panel");
+            device.Type("edit_address", "127.0.0.1");
+            device.Type("edit_port", port.ToString());
+            device.Button("OK");
+            device.Tap("gridView_favorite", 1);
+            if (!device.WaitUntil(() => device.TopActivity is RemoteViewActivity, 10000))
+                throw new TimeoutException("The remote view did not open: " + device.Show());
+            return device;
+        }
+
         private static FieldInfo Instance(Type t)
         {
             return t.GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
