@@ -344,7 +344,7 @@ namespace RemoteViewer.Tests
         [InlineData("disabled", "Remote access is turned off on the panel.")]
         [InlineData("max", "The panel already has as many connections as it allows.")]
         [InlineData("airplus", "Another remote client is already connected to the panel.")]
-        [InlineData(null, "Connection error: InternalError")]
+        [InlineData(null, "Could not connect to the panel.")]
         public void RefusedConnectionClosesTheProgressWithItsToast(string refuse, string toast)
         {
             PanelServer panel = refuse == null ? null : TestSetup.StartPanel(new PanelOptions { Refuse = refuse });

@@ -301,6 +301,7 @@ namespace RemoteViewer.Protocol
 				{
 					throw new ProtocolException(ProtocolError.Timeout);
 				}
+				tcpClient.EndConnect(result);
 			}
 			catch
 			{
