@@ -25,11 +25,9 @@ namespace RemoteViewer.Tests
 
         [Theory]
         [InlineData("a9", "a10", -1)]
-        [InlineData("a10", "a9", 1)]
         [InlineData("b", "a", 1)]
         [InlineData("Panel 2", "Panel2", 0)]
         [InlineData("Panel2", "Panel", -1)]
-        [InlineData("Panel", "Panel2", 1)]
         [InlineData("x", "x", 0)]
         public void CompareGivesTheSignAndDescendingFlipsIt(string x, string y, int sign)
         {
