@@ -51,15 +51,6 @@ namespace RemoteViewer.Tests
             });
         }
 
-        private static void AddFavourite(Device device, string name, string address, string port)
-        {
-            device.Tap("gridView_favorite", 0);
-            device.Type("edit_decription", name);
-            device.Type("edit_address", address);
-            device.Type("edit_port", port);
-            device.Button("OK");
-        }
-
         /// <summary>
         /// Taps the scan cell and waits for the scan's end.
         /// </summary>
@@ -184,9 +175,9 @@ namespace RemoteViewer.Tests
         public void AddDialogRefusesABadEntryWithItsToast(string address, string port, string toast)
         {
             Device device = TestSetup.StartDiscovery(fresh: true);
-            AddFavourite(device, "Line 1", "127.0.0.1", "6002");
+            TestSetup.AddFavourite(device, "Line 1", "127.0.0.1", "6002");
 
-            AddFavourite(device, "Line 2", address, port);
+            TestSetup.AddFavourite(device, "Line 2", address, port);
             Assert.Equal(1, Toasted(device, toast));
             Assert.Equal(2, Count(device, "gridView_favorite"));
         }
@@ -199,7 +190,7 @@ namespace RemoteViewer.Tests
             {
                 Device device = TestSetup.StartDiscovery(fresh: true);
                 string port = panel.Options.Port.ToString();
-                AddFavourite(device, "Line 1", "127.0.0.1", port);
+                TestSetup.AddFavourite(device, "Line 1", "127.0.0.1", port);
                 device.LongPress("gridView_favorite", 1);
                 Assert.Equal(new[] { "item 0 \"Connect\"", "item 1 \"Edit\"", "item 2 \"Remove\"" },
                     device.Show().Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("item ")));
@@ -285,7 +276,7 @@ namespace RemoteViewer.Tests
                 Device device = TestSetup.StartDiscovery(fresh: true);
                 Assert.True(device.WaitUntil(() => Toasted(device, ScanComplete) == 1, 10000));
                 string address = device.RunOnUi(() => ((DiscoveryActivity.NearbyAdapter)((GridView)device.Find("gridView_nearby")).Adapter)[1].HostString);
-                AddFavourite(device, "Line 3", address, panel.Options.Port.ToString());
+                TestSetup.AddFavourite(device, "Line 3", address, panel.Options.Port.ToString());
                 Assert.Equal(Resource.Drawable.mobile_thumbnail, Thumbnail(device, "gridView_favorite", 1).ImageResource);
                 Assert.Null(Thumbnail(device, "gridView_favorite", 1).ImageBitmap);
 
@@ -361,7 +352,7 @@ namespace RemoteViewer.Tests
             try
             {
                 Device device = TestSetup.StartDiscovery(fresh: true);
-                AddFavourite(device, "Line 4", "127.0.0.1", port.ToString());
+                TestSetup.AddFavourite(device, "Line 4", "127.0.0.1", port.ToString());
                 device.Tap("gridView_favorite", 1);
                 Assert.True(device.WaitUntil(() => Toasted(device, toast) == 1, 10000));
                 Assert.Null(device.TopDialog);
@@ -403,7 +394,7 @@ namespace RemoteViewer.Tests
             try
             {
                 Device device = TestSetup.StartDiscovery(fresh: true);
-                AddFavourite(device, "Line 5", "127.0.0.1", panel.Options.Port.ToString());
+                TestSetup.AddFavourite(device, "Line 5", "127.0.0.1", panel.Options.Port.ToString());
                 device.Tap("gridView_favorite", 1);
                 Assert.True(device.WaitUntil(() => device.Show().StartsWith("dialog AlertDialog \"Update available\""), 10000));
                 device.Button(button);
@@ -423,7 +414,7 @@ namespace RemoteViewer.Tests
             try
             {
                 Device device = TestSetup.StartDiscovery(fresh: true);
-                AddFavourite(device, "Line 6", "127.0.0.1", panel.Options.Port.ToString());
+                TestSetup.AddFavourite(device, "Line 6", "127.0.0.1", panel.Options.Port.ToString());
                 LogIn(device, "wrong");
                 Assert.True(device.WaitUntil(() => Toasted(device, "The user name or password is wrong.") == 1, 5000));
                 Assert.Null(device.TopDialog);

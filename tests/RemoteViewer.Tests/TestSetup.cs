@@ -145,15 +145,23 @@ namespace RemoteViewer.Tests
             Device device = StartDiscovery(fresh: true);
             if (preferences != null)
                 preferences(AirPreferenceManager.Instance);
-            device.Tap("gridView_favorite", 0);
-            device.Type("edit_decription", "Panel");
-            device.Type("edit_address", "127.0.0.1");
-            device.Type("edit_port", port.ToString());
-            device.Button("OK");
+            AddFavourite(device, "Panel", "127.0.0.1", port.ToString());
             device.Tap("gridView_favorite", 1);
             if (!device.WaitUntil(() => device.TopActivity is RemoteViewActivity, 10000))
                 throw new TimeoutException("The remote view did not open: " + device.Show());
             return device;
+        }
+
+        /// <summary>
+        /// Fills the add dialog from the "add" cell and presses OK.
+        /// </summary>
+        public static void AddFavourite(Device device, string name, string address, string port)
+        {
+            device.Tap("gridView_favorite", 0);
+            device.Type("edit_decription", name);
+            device.Type("edit_address", address);
+            device.Type("edit_port", port);
+            device.Button("OK");
         }
 
         private static FieldInfo Instance(Type t)
