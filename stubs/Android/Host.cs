@@ -491,8 +491,9 @@ namespace Android.Host
 
 		/// <summary>
 		/// Fingers on a view: down, down2 (a second finger at x2,y2), move, up2, up. Id "-" is the
-		/// activity itself; a view gets its Touch event if subscribed, else OnTouchEvent. Every
-		/// finger presses with pressure (0..1).
+		/// activity itself; a view gets its Touch event if subscribed, else OnTouchEvent; what it
+		/// leaves unhandled goes on to its parent, and so on up to the activity. Every finger
+		/// presses with pressure (0..1).
 		/// </summary>
 		public void Touch(string id, string action, float x, float y, float x2 = 0, float y2 = 0, float pressure = 1f)
 		{
@@ -540,10 +541,11 @@ namespace Android.Host
 					pointers.RemoveAt(1);
 				if (action == "up")
 					pointers.Clear();
-				if (id == "-")
+				View v = id == "-" ? null : FindShown(id);
+				while (v != null && !v.DispatchTouchEvent(e))
+					v = v.Parent as View;
+				if (v == null)
 					(stack.LastOrDefault() ?? throw new InvalidOperationException("No activity")).OnTouchEvent(e);
-				else
-					FindShown(id).DispatchTouchEvent(e);
 			});
 		}
 

@@ -206,9 +206,10 @@ namespace RemoteViewer.Tests
             try
             {
                 Device device = Connect(panel, p => p.BeepWhenTouch = true);
-                device.Touch(Screen, "down", 640, 400);
+                // a finger on the image goes on to the frame's handler
+                device.Touch(Image, "down", 640, 400);
                 Assert.True(device.WaitUntil(() => device.Drawn(Image).Contains("DrawCircle 640 400 20 255"), 5000));
-                device.Touch(Screen, "up", 640, 400);
+                device.Touch(Image, "up", 640, 400);
                 Assert.True(device.WaitUntil(() => device.Drawn(Image).Any(c => Regex.IsMatch(c, @"^DrawCircle 640 400 20 ([1-9]|[1-9]\d|1\d\d|2[0-4]\d)$")), 5000));
                 Assert.True(device.WaitUntil(() => !device.Drawn(Image).Any(c => c.StartsWith("DrawCircle")), 5000));
                 Assert.True(device.WaitUntil(() => Touches(panel).Length == 2, 5000));
