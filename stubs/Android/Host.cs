@@ -20,7 +20,10 @@ using Android.Widget;
 
 namespace Android.Host
 {
-	/// <summary>One UI thread that runs posted actions in due order.</summary>
+	/// <summary>
+	/// One thread that runs posted actions in due order: the UI thread, or a Java timer's. Without
+	/// a crash handler an action's exception ends the thread, as it ends a Java timer's.
+	/// </summary>
 	internal class Looper
 	{
 		class Msg { public long due, seq; public Action act; public object owner; public int what; }
@@ -31,10 +34,10 @@ namespace Android.Host
 		long seq;
 		bool busy;
 
-		public Looper(Action<Exception> crash)
+		public Looper(string name, Action<Exception> crash)
 		{
 			this.crash = crash;
-			thread = new Thread(Loop) { IsBackground = true, Name = "UI" };
+			thread = new Thread(Loop) { IsBackground = true, Name = name };
 			thread.Start();
 		}
 
@@ -74,7 +77,7 @@ namespace Android.Host
 					}
 				}
 				try { next.act(); }
-				catch (Exception e) { crash(e); }
+				catch (Exception e) when (crash != null) { crash(e); }
 			}
 		}
 
@@ -106,7 +109,7 @@ namespace Android.Host
 				Directory.CreateDirectory(System.IO.Path.Combine(DataDir, d));
 			DisplayWidth = width;
 			DisplayHeight = height;
-			Looper = new Looper(e =>
+			Looper = new Looper("UI", e =>
 			{
 				Console.Error.WriteLine("Uncaught exception on the UI thread: " + e);
 				Record("crash: " + e.GetType().Name + ": " + e.Message);

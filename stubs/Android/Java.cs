@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 
 namespace Android.Runtime
 {
@@ -76,53 +75,13 @@ namespace Java.Util
 	/// <summary>One background thread per timer runs its tasks in due order, as Java's Timer does.</summary>
 	public class Timer : Java.Lang.Object
 	{
-		readonly List<(DateTime due, long seq, TimerTask task)> queue = new List<(DateTime, long, TimerTask)>();
-		long seq;
-		Thread thread;
+		readonly Android.Host.Looper looper = new Android.Host.Looper("Timer", null);
 
 		public void Schedule(TimerTask task, long delay)
 		{
 			if (delay < 0)
 				throw new ArgumentException("Negative delay.");
-			lock (queue)
-			{
-				queue.Add((DateTime.UtcNow.AddMilliseconds(delay), seq++, task));
-				if (thread == null)
-				{
-					thread = new Thread(Loop) { IsBackground = true, Name = "Timer" };
-					thread.Start();
-				}
-				Monitor.PulseAll(queue);
-			}
-		}
-
-		void Loop()
-		{
-			while (true)
-			{
-				TimerTask task;
-				lock (queue)
-				{
-					while (true)
-					{
-						if (queue.Count > 0)
-						{
-							var next = queue.OrderBy(q => q.due).ThenBy(q => q.seq).First();
-							var wait = next.due - DateTime.UtcNow;
-							if (wait <= TimeSpan.Zero)
-							{
-								queue.Remove(next);
-								task = next.task;
-								break;
-							}
-							Monitor.Wait(queue, wait);
-						}
-						else
-							Monitor.Wait(queue);
-					}
-				}
-				task.Run();
-			}
+			looper.Post(task.Run, delay);
 		}
 	}
 }
