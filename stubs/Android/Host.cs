@@ -390,6 +390,14 @@ namespace Android.Host
 			return v;
 		}
 
+		/// <summary>The shown views a user can reach, in tree order: the top dialog's, else the top activity's.</summary>
+		IEnumerable<View> Reachable()
+		{
+			Dialog d = TopDialogNow();
+			IEnumerable<View> roots = d != null ? d.Roots : new View[] { stack.LastOrDefault()?.content };
+			return roots.Where(r => r != null).SelectMany(All).Where(Shown);
+		}
+
 		/// <summary>
 		/// An adapter view's item at pos, a zoom control's in (0) or out (1) button, or else the
 		/// view's click; for other views pos picks the pos-th shown view with this id (0-based, tree
@@ -402,9 +410,7 @@ namespace Android.Host
 				View v = FindShown(id);
 				if (pos >= 0 && !(v is AdapterView) && !(v is ZoomControls))
 				{
-					Dialog d = TopDialogNow();
-					v = (d != null ? d.Roots : new View[] { v.RootView }).SelectMany(All)
-						.Where(x => x.Id == v.Id && Shown(x)).ElementAtOrDefault(pos)
+					v = Reachable().Where(x => x.Id == v.Id).ElementAtOrDefault(pos)
 						?? throw new InvalidOperationException("No shown view " + id + " at " + pos);
 					pos = -1;
 				}
@@ -471,9 +477,8 @@ namespace Android.Host
 							return;
 						}
 				}
-				IEnumerable<View> roots = d != null ? d.Roots : new View[] { stack.LastOrDefault()?.content };
-				Button button = roots.Where(r => r != null).SelectMany(All).OfType<Button>()
-					.FirstOrDefault(b => Shown(b) && string.Equals(b.Text, text, StringComparison.OrdinalIgnoreCase))
+				Button button = Reachable().OfType<Button>()
+					.FirstOrDefault(b => string.Equals(b.Text, text, StringComparison.OrdinalIgnoreCase))
 					?? throw new InvalidOperationException("No button " + text + " on the screen");
 				if (button.Enabled)
 					button.PerformClick();
