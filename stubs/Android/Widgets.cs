@@ -78,7 +78,6 @@ namespace Android.Widget
 		public int ImageResource { get; private set; }
 		/// <summary>The bitmap shown, or null.</summary>
 		public Bitmap ImageBitmap { get; private set; }
-		int alpha = 255;
 
 		/// <summary>An app drawable must have its file Resources/drawable/NAME.*.</summary>
 		public virtual void SetImageResource(int resId)
@@ -109,7 +108,7 @@ namespace Android.Widget
 			if (ImageBitmap != null)
 				canvas.DrawBitmap(ImageBitmap, ImageMatrix, null);
 		}
-		public void SetAlpha(int alpha) { this.alpha = alpha; Invalidate(); }
+		public void SetAlpha(int alpha) { Invalidate(); }
 	}
 
 	public class ProgressBar : View

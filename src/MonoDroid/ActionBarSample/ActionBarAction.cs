@@ -10,14 +10,12 @@ namespace MonoDroid.ActionBarSample
 	/// </summary>
 	public class ActionBarAction : IActionBarAction
 	{
-		private readonly Context mContext;
 		private readonly int mDrawable;
 		private readonly string mText;
 		private readonly Action<View> mAction;
 
 		public ActionBarAction(Context context, int drawable, string text, Action<View> action)
 		{
-			mContext = context;
 			mDrawable = drawable;
 			mText = text;
 			mAction = action;
