@@ -136,7 +136,7 @@ namespace RemoteViewer.Tests
             device.Save(Image, file);
             byte[] shown = ImageResult.FromMemory(File.ReadAllBytes(file), ColorComponents.RedGreenBlue).Data;
             byte[] screen = panel.Screen();
-            int bpp = panel.Options.Mode == "gray" ? 1 : panel.Options.Mode == "rgb565" ? 2 : 3;
+            int bpp = panel.BytesPerPixel;
             if (screen == null || shown.Length / 3 != screen.Length / bpp)
                 return false;
             for (int i = 0; i < shown.Length / 3; i++)
