@@ -63,18 +63,6 @@ namespace RemoteViewer.Tests
             return true;
         }
 
-        private static int Logged(PanelServer panel, string start)
-        {
-            lock (panel.Log)
-                return panel.Log.Count(l => l.StartsWith(start));
-        }
-
-        private static string[] Lines(PanelServer panel, params string[] starts)
-        {
-            lock (panel.Log)
-                return panel.Log.Where(l => starts.Any(s => l.StartsWith(s))).ToArray();
-        }
-
         /// <summary>
         /// The app's [Application] class created and started as Android does, on fresh singletons
         /// and an empty data folder.
@@ -245,8 +233,8 @@ namespace RemoteViewer.Tests
                 Assert.True(protocol.OnTouchUp(13, 35));
                 protocol.KeyDown(66);
                 protocol.KeyUp(66);
-                Assert.True(WaitUntil(() => Logged(panel, "key up") == 1));
-                Assert.Equal(new[] { "touch down 12 34", "touch up 13 35", "key down 66", "key up 66" }, Lines(panel, "touch ", "key "));
+                Assert.True(WaitUntil(() => TestSetup.Logged(panel, "key up") == 1));
+                Assert.Equal(new[] { "touch down 12 34", "touch up 13 35", "key down 66", "key up 66" }, TestSetup.Lines(panel, "touch ", "key "));
                 Assert.NotEqual(before, panel.Screen());
                 Assert.True(WaitUntil(() => Shows(panel, listener.Frame)));
             });
@@ -260,9 +248,9 @@ namespace RemoteViewer.Tests
                 Assert.True(WaitUntil(() => listener.Frames > 0));
                 panel.SetScreen(panel.ScreenRgb().Select(b => (byte)(255 - b)).ToArray());
                 protocol.ForceRefresh();
-                Assert.True(WaitUntil(() => Logged(panel, "refresh") == 1));
-                int frames = listener.Frames, updates = Logged(panel, "update ");
-                Assert.True(WaitUntil(() => listener.Frames > frames + 1 && Logged(panel, "update ") > updates + 1));
+                Assert.True(WaitUntil(() => TestSetup.Logged(panel, "refresh") == 1));
+                int frames = listener.Frames, updates = TestSetup.Logged(panel, "update ");
+                Assert.True(WaitUntil(() => listener.Frames > frames + 1 && TestSetup.Logged(panel, "update ") > updates + 1));
                 Assert.True(Shows(panel, listener.Frame));
                 Assert.Equal(new[] { "connect" }, listener.Events);
             });
@@ -301,15 +289,15 @@ namespace RemoteViewer.Tests
                 // Last-Modified unchanged: asked (HEAD) again but not fetched.
                 thumbs.ResetRefreshList();
                 thumbs.AddToRefreshList(favourites);
-                Assert.True(WaitUntil(() => Logged(panel, "http HEAD") == 2));
-                Assert.False(WaitUntil(() => Logged(panel, "http GET") > 1, 500));
+                Assert.True(WaitUntil(() => TestSetup.Logged(panel, "http HEAD") == 2));
+                Assert.False(WaitUntil(() => TestSetup.Logged(panel, "http GET") > 1, 500));
                 Assert.Same(first, thumbs.GetThumbnail(favourites[0]));
 
                 panel.Mark(10, 10);
                 thumbs.ResetRefreshList();
                 thumbs.AddToRefreshList(favourites);
                 Assert.True(WaitUntil(() => updated() == 2));
-                Assert.Equal(2, Logged(panel, "http GET"));
+                Assert.Equal(2, TestSetup.Logged(panel, "http GET"));
                 Assert.NotSame(first, thumbs.GetThumbnail(favourites[0]));
                 Assert.True(CacheShows(favourites[0], panel));
 

@@ -68,26 +68,14 @@ namespace RemoteViewer.Tests
             return device.RunOnUi(() => device.Find(id).Visibility);
         }
 
-        private static string[] Touches(PanelServer panel)
-        {
-            lock (panel.Log)
-                return panel.Log.Where(l => l.StartsWith("touch ")).ToArray();
-        }
-
-        private static int Updates(PanelServer panel)
-        {
-            lock (panel.Log)
-                return panel.Log.Count(l => l.StartsWith("update "));
-        }
-
         /// <summary>
         /// Waits until the panel has sent two more frames, so that any touch queued before has
         /// reached it (the app sends queued requests before asking for the next frame).
         /// </summary>
         private static void AwaitFrames(Device device, PanelServer panel)
         {
-            int updates = Updates(panel);
-            Assert.True(device.WaitUntil(() => Updates(panel) >= updates + 2, 5000));
+            int updates = TestSetup.Logged(panel, "update ");
+            Assert.True(device.WaitUntil(() => TestSetup.Logged(panel, "update ") >= updates + 2, 5000));
         }
 
         private static int Logged(Device device, string line)
@@ -212,8 +200,8 @@ namespace RemoteViewer.Tests
                 device.Touch(Image, "up", 640, 400);
                 Assert.True(device.WaitUntil(() => device.Drawn(Image).Any(c => Regex.IsMatch(c, @"^DrawCircle 640 400 20 ([1-9]|[1-9]\d|1\d\d|2[0-4]\d)$")), 5000));
                 Assert.True(device.WaitUntil(() => !device.Drawn(Image).Any(c => c.StartsWith("DrawCircle")), 5000));
-                Assert.True(device.WaitUntil(() => Touches(panel).Length == 2, 5000));
-                Assert.Equal(new[] { "touch down 200 100", "touch up 200 100" }, Touches(panel));
+                Assert.True(device.WaitUntil(() => TestSetup.Lines(panel, "touch ").Length == 2, 5000));
+                Assert.Equal(new[] { "touch down 200 100", "touch up 200 100" }, TestSetup.Lines(panel, "touch "));
                 Assert.Equal(1, Logged(device, "beep"));
                 // the panel marks the touched point; its next frame shows the mark
                 Assert.True(device.WaitUntil(() => ShowsPanel(device, panel), 5000));
@@ -223,7 +211,7 @@ namespace RemoteViewer.Tests
                 device.Touch(Screen, "up", 640, 20);
                 Hold(device);
                 AwaitFrames(device, panel);
-                Assert.Equal(2, Touches(panel).Length);
+                Assert.Equal(2, TestSetup.Lines(panel, "touch ").Length);
                 Assert.Equal(1, Logged(device, "beep"));
             }
             finally
@@ -244,7 +232,7 @@ namespace RemoteViewer.Tests
                 Assert.True(device.WaitUntil(() => { lock (device.Toasts) return device.Toasts.Count == 2; }, 5000));
                 Assert.All(device.Toasts, t => Assert.Equal("View-only mode is on: touches are not sent to the panel.", t));
                 AwaitFrames(device, panel);
-                Assert.Empty(Touches(panel));
+                Assert.Empty(TestSetup.Lines(panel, "touch "));
             }
             finally
             {
@@ -280,8 +268,8 @@ namespace RemoteViewer.Tests
                 // view (640, 400) now shows panel point ((640 + 740) / 8, (400 + 450) / 8)
                 device.Touch(Screen, "down", 640, 400);
                 device.Touch(Screen, "up", 640, 400);
-                Assert.True(device.WaitUntil(() => Touches(panel).Length == 2, 5000));
-                Assert.Equal(new[] { "touch down 172 106", "touch up 172 106" }, Touches(panel));
+                Assert.True(device.WaitUntil(() => TestSetup.Lines(panel, "touch ").Length == 2, 5000));
+                Assert.Equal(new[] { "touch down 172 106", "touch up 172 106" }, TestSetup.Lines(panel, "touch "));
 
                 // pinching to a quarter of the distance stops at the fit
                 device.Touch(Screen, "down", 240, 400);
@@ -291,7 +279,7 @@ namespace RemoteViewer.Tests
                 device.Touch(Screen, "up2", 540, 400, 740, 400);
                 device.Touch(Screen, "up", 540, 400);
                 AssertPlacement(device, 0, 0, 4);
-                Assert.Equal(2, Touches(panel).Length);
+                Assert.Equal(2, TestSetup.Lines(panel, "touch ").Length);
             }
             finally
             {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Android.Host;
 using HMI.Utils;
@@ -162,6 +163,24 @@ namespace RemoteViewer.Tests
             device.Type("edit_address", address);
             device.Type("edit_port", port);
             device.Button("OK");
+        }
+
+        /// <summary>
+        /// How many of the panel's log lines start with this.
+        /// </summary>
+        public static int Logged(Panel.PanelServer panel, string start)
+        {
+            lock (panel.Log)
+                return panel.Log.Count(l => l.StartsWith(start));
+        }
+
+        /// <summary>
+        /// The panel's log lines that start with one of these, in order.
+        /// </summary>
+        public static string[] Lines(Panel.PanelServer panel, params string[] starts)
+        {
+            lock (panel.Log)
+                return panel.Log.Where(l => starts.Any(s => l.StartsWith(s))).ToArray();
         }
 
         private static FieldInfo Instance(Type t)
