@@ -1,10 +1,8 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Security;
 using Android.Graphics;
 using Android.Host;
 using Android.Widget;
@@ -258,9 +256,7 @@ namespace RemoteViewer.Tests
             TestSetup.StopApp();
             TestSetup.ResetApp();
             string json = "[{\"name\":\"Old line\",\"address\":\"127.0.0.3\",\"port\":6010}]";
-            File.WriteAllText(System.IO.Path.Combine(TestSetup.DataDir, "shared_prefs", "ZallanexHMIRemoteViewer.xml"),
-                "<?xml version='1.0' encoding='utf-8' standalone='yes' ?>\n<map>\n    <string name=\"ZallanexHMIJsonV1\">"
-                + SecurityElement.Escape(json) + "</string>\n</map>\n");
+            TestSetup.WriteOlderFavourites(json);
 
             Device device = TestSetup.StartDiscovery();
             Assert.True(TestSetup.Shows(device, "TextView listview_discovery_list_title_1 \"Old line\""));

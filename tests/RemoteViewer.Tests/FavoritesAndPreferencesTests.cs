@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Security;
 using HMI;
 using HMI.Utils;
 using Xunit;
@@ -108,9 +107,7 @@ namespace RemoteViewer.Tests
             }
             string json = "[{\"name\":\"Line <1> & \\\"A\\\"\",\"address\":\"panel.local\",\"port\":6002},"
                 + "{\"name\":\"Line 2\",\"address\":\"127.0.0.1\",\"port\":6003}]";
-            File.WriteAllText(Path.Combine(TestSetup.DataDir, "shared_prefs", "ZallanexHMIRemoteViewer.xml"),
-                "<?xml version='1.0' encoding='utf-8' standalone='yes' ?>\n<map>\n    <string name=\"ZallanexHMIJsonV1\">"
-                + SecurityElement.Escape(json) + "</string>\n</map>\n");
+            TestSetup.WriteOlderFavourites(json);
 
             AirFavoritesManager.Instance.CheckSp2Favoritedata(Application.Context);
             Assert.Equal(haveFavourite ? new[] { "Kept@kept.local:6002" }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security;
 using Android.Host;
 using HMI.Utils;
 
@@ -163,6 +164,16 @@ namespace RemoteViewer.Tests
             device.Type("edit_address", address);
             device.Type("edit_port", port);
             device.Button("OK");
+        }
+
+        /// <summary>
+        /// Stores favourites as JSON in the shared preferences, where an older version kept them.
+        /// </summary>
+        public static void WriteOlderFavourites(string json)
+        {
+            File.WriteAllText(Path.Combine(DataDir, "shared_prefs", "ZallanexHMIRemoteViewer.xml"),
+                "<?xml version='1.0' encoding='utf-8' standalone='yes' ?>\n<map>\n    <string name=\"ZallanexHMIJsonV1\">"
+                + SecurityElement.Escape(json) + "</string>\n</map>\n");
         }
 
         /// <summary>
