@@ -95,15 +95,6 @@ namespace RemoteViewer.Tests
             return options;
         }
 
-        /// <summary>
-        /// Waits for the remote view to show the panel's screen, its own progress dialog closed.
-        /// </summary>
-        private static bool ViewingRemote(Device device)
-        {
-            return device.WaitUntil(() => device.TopActivity is RemoteViewActivity && device.TopDialog == null
-                && ((ImageView)device.Find("genius_remote_view_image")).ImageBitmap != null, 10000);
-        }
-
         private static bool Opened<T>(Device device)
         {
             return device.WaitUntil(() => device.TopActivity is T, 10000);
@@ -193,7 +184,7 @@ namespace RemoteViewer.Tests
                 Assert.Equal(new[] { "item 0 \"Connect\"", "item 1 \"Edit\"", "item 2 \"Remove\"" },
                     device.Show().Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("item ")));
                 device.Item(0);
-                Assert.True(ViewingRemote(device));
+                Assert.True(TestSetup.ViewingRemote(device));
                 device.Back();
                 Assert.True(Opened<DiscoveryActivity>(device));
 
@@ -232,7 +223,7 @@ namespace RemoteViewer.Tests
                 Assert.True(device.WaitUntil(() => Count(device, "gridView_nearby") == 2, 5000));
                 device.LongPress("gridView_nearby", 1);
                 device.Item(0);
-                Assert.True(ViewingRemote(device));
+                Assert.True(TestSetup.ViewingRemote(device));
                 device.Back();
                 Assert.True(Opened<DiscoveryActivity>(device));
 
@@ -417,7 +408,7 @@ namespace RemoteViewer.Tests
                 LogIn(device, null);
                 Assert.Null(device.TopDialog);
                 LogIn(device, "secret");
-                Assert.True(ViewingRemote(device));
+                Assert.True(TestSetup.ViewingRemote(device));
             }
             finally
             {

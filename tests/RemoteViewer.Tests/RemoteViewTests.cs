@@ -42,7 +42,7 @@ namespace RemoteViewer.Tests
         private static Device Connect(PanelServer panel, Action<AirPreferenceManager> preferences = null)
         {
             Device device = TestSetup.ConnectRemoteView(panel.Options.Port, preferences);
-            Assert.True(device.WaitUntil(() => device.TopDialog == null && ((ImageView)device.Find(Image)).ImageBitmap != null, 10000));
+            Assert.True(TestSetup.ViewingRemote(device));
             return device;
         }
 

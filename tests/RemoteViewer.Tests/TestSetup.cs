@@ -155,6 +155,15 @@ namespace RemoteViewer.Tests
         }
 
         /// <summary>
+        /// Waits for the remote view to show the panel's screen, its own progress dialog closed.
+        /// </summary>
+        public static bool ViewingRemote(Device device)
+        {
+            return device.WaitUntil(() => device.TopActivity is RemoteViewActivity && device.TopDialog == null
+                && ((Android.Widget.ImageView)device.Find("genius_remote_view_image")).ImageBitmap != null, 10000);
+        }
+
+        /// <summary>
         /// Fills the add dialog from the "add" cell and presses OK.
         /// </summary>
         public static void AddFavourite(Device device, string name, string address, string port)
