@@ -266,6 +266,7 @@ namespace HMI.Utils
 					using( var instream = File.OpenRead( favFilePath ) )
 					{
 						var binFormatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+						binFormatter.Binder = new StoredTypesBinder( typeof(List<RemoteApplication>) );
 						list = binFormatter.Deserialize( instream ) as List<RemoteApplication>;
 
 						instream.Close();

@@ -48,6 +48,9 @@ namespace HMI.Utils
 					using( var instream = File.OpenRead( prefFilePath ) )
 					{
 						var binFormatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+						// a stored Dictionary<string, object> also names its pairs and its key comparer
+						binFormatter.Binder = new StoredTypesBinder( typeof(Dictionary<string, object>), typeof(KeyValuePair<string, object>),
+							Type.GetType( "System.Collections.Generic.GenericEqualityComparer`1[[System.String]]" ) );
 						dict = binFormatter.Deserialize( instream ) as Dictionary<string, object>;
 						instream.Close();
 					}
