@@ -128,11 +128,11 @@ namespace HMI
 					Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 					IPEndPoint endPointRemote = new IPEndPoint(QueryAddress, 5001);
 					IPEndPoint listenEndPoint = new IPEndPoint(ip, 0); // PORT 0 MEANS WE LET THE OPERATING SYSTEM ASSIGN US ONE
-					socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-					socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
-					socket.Bind(listenEndPoint);
 					try
 					{
+						socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
+						socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
+						socket.Bind(listenEndPoint);
                         socket.SendTo(query_v2, endPointRemote);
 					}
 					catch (Exception e)
@@ -161,7 +161,15 @@ namespace HMI
 						EndPoint recvRemote = remote;
 						Array.Clear(buff, 0, buff.Length);
 						
-						socket.ReceiveFrom(buff, buff.Length, SocketFlags.None, ref recvRemote);
+						try
+						{
+							socket.ReceiveFrom(buff, buff.Length, SocketFlags.None, ref recvRemote);
+						}
+						catch (Exception e)
+						{
+							HMI.Utils.Trace.Debug(e.Message);
+							break;
+						}
 
 						int version = buff[0] << 8 | buff[1];
 						if (version != RESPONSE_HEADER)
@@ -587,7 +595,7 @@ namespace HMI
 			if (ra == null)
 				return false;
 
-            return this.Address.Equals(ra.Address);
+            return this.Address != null && this.Address.Equals(ra.Address);
 		}
 
 		

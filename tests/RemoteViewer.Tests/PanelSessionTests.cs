@@ -153,6 +153,7 @@ namespace RemoteViewer.Tests
                 Assert.False(IPAddress.IsLoopback(found.Address));
                 Assert.Equal(panel.Options.Port, found.RemoteDisplayPort);
                 Assert.Equal(panel.Options.HttpPort, found.HttpPort);
+                Assert.False(new RemoteApplication().Matches(found)); // no address matches nothing
 
                 // A favourite without a name at the panel's address and port.
                 Assert.Equal(AddNewFavoriteResult.OK, app.favoriteManager.AddNewFavorite("", found.HostString, panel.Options.Port.ToString()));
