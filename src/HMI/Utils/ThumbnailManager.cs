@@ -24,7 +24,7 @@ namespace HMI.Utils
         private static readonly object instanceLock = new object();
         /// <summary>
         /// Both paths live in the app's private folder. thumb.tmp is one shared download target
-        /// reused for every thumbnail.
+        /// reused for every thumbnail, one download at a time.
         /// </summary>
         private static readonly String cacheListPath = Util.GetPrivateApplicationFolder() + "/thumbs.bin";
         private static readonly string tempThumb = Util.GetPrivateApplicationFolder() + "/thumb.tmp";
@@ -164,8 +164,8 @@ namespace HMI.Utils
         /// </summary>
         public void StopUpdates()
         {
-            // Stops the checker before saving, so a refresh in progress is less likely to change
-            // the cache during the write.
+            // Stops the checker before saving; Save itself keeps a refresh still in progress from
+            // writing at the same time.
             ResetRefreshList();
             Save();
         }
@@ -227,6 +227,8 @@ namespace HMI.Utils
         {
             try
             {
+                // One writer at a time, and no entry added while the list is written
+                lock (cacheList)
                 using (Stream stream = File.Create(cacheListPath))
                 {
                     BinaryWriter writer = new BinaryWriter(stream);
@@ -494,20 +496,24 @@ namespace HMI.Utils
                 if (mIsDisposed)
                     return true;
 
-                // Save the thumbnail
-                using (NoKeepAliveWebClient wc = new NoKeepAliveWebClient())
-                    wc.DownloadFile(ra.ThumbnailUrl, tempThumb);
-
-                // Invalidate the cached timestamp
-                lock(item)
+                // Save the thumbnail; a checker still finishing after a reset waits its turn for
+                // the shared temp file
+                lock (tempThumb)
                 {
-                    // The timestamp is cleared before the file is overwritten. If the copy fails,
-                    // the next check reports DIFFERENT instead of trusting a half-replaced file.
-                    item.LastModified = null;
-                }
+                    using (NoKeepAliveWebClient wc = new NoKeepAliveWebClient())
+                        wc.DownloadFile(ra.ThumbnailUrl, tempThumb);
 
-                // Move to new file
-                File.Copy(tempThumb, item.ThumbPath, true);
+                    // Invalidate the cached timestamp
+                    lock(item)
+                    {
+                        // The timestamp is cleared before the file is overwritten. If the copy fails,
+                        // the next check reports DIFFERENT instead of trusting a half-replaced file.
+                        item.LastModified = null;
+                    }
+
+                    // Move to new file
+                    File.Copy(tempThumb, item.ThumbPath, true);
+                }
 
                 // Update the new last modified date
                 lock (item)
