@@ -293,6 +293,7 @@ namespace HMI.Utils
 				if( index == -1 )
 				{
 					favoriteList.Add( app );
+					addedToNative = true;
 				}
 				else
 				{
