@@ -86,11 +86,11 @@ namespace HMI
         #region Application
 
         /// <summary>
-        /// Builds a plain UserInfo instead of AirUserInfo, so any entered device name is dropped.
+        /// Builds a new AirUserInfo that keeps any entered device name.
         /// </summary>
         internal void CreateUserInfo(string host = null)
         {
-            this.uInfo = new RemoteApplication.UserInfo();
+            this.uInfo = new AirUserInfo { enteredDeviceName = auInfo != null ? auInfo.enteredDeviceName : null };
             if (host != null)
                 this.uInfo.hoststring = host;
             else if (this.dInfo.ip != null)
