@@ -54,6 +54,8 @@ namespace Android.Util
 		}
 	}
 
+	public enum ComplexUnitType { Px = 0, Dip = 1, Sp = 2 }
+
 	/// <summary>Log lines go to standard error, like logcat beside the screen.</summary>
 	public static class Log
 	{

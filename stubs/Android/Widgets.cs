@@ -32,6 +32,8 @@ namespace Android.Widget
 		public string Text { get { return text; } set { text = value ?? ""; Invalidate(); } }
 		public void SetText(int resid) { Text = AppResources.String(resid); }
 		public float TextSize { get; set; } = 14;
+		/// <summary>The stand-in's display has a density of 1, so every unit is a pixel.</summary>
+		public void SetTextSize(ComplexUnitType unit, float size) { TextSize = size; }
 		public Typeface Typeface { get; set; } = Typeface.Default;
 		public PaintFlags PaintFlags { get; set; } = PaintFlags.AntiAlias;
 		public int CurrentTextColor { get { return unchecked((int)0xff000000); } }

@@ -59,9 +59,9 @@ namespace HMI.Views
 
         void InitializeStrokePaint ()
         {
-            // Text size scales with display width and text length, e.g. a 1280 px wide display and
-            // 9 characters gives 1280 / 16 = 80.
-            TextSize = widthScreen / (Text.Length + 7);
+            // Text size in pixels scales with display width and text length, e.g. a 1280 px wide
+            // display and 9 characters gives 1280 / 16 = 80.
+            SetTextSize(ComplexUnitType.Px, widthScreen / (Text.Length + 7));
             strokePaint = new Paint();
             strokePaint.SetStyle(Paint.Style.Stroke);
             strokePaint.StrokeWidth = strokeWidth;
@@ -76,7 +76,7 @@ namespace HMI.Views
 
         void InitializeFillPaint ()
         {
-            TextSize = widthScreen / (Text.Length + 7);
+            SetTextSize(ComplexUnitType.Px, widthScreen / (Text.Length + 7));
             fillPaint = new Paint();
             fillPaint.SetStyle(Paint.Style.Fill);
             fillPaint.TextSize = TextSize;
