@@ -313,7 +313,6 @@ namespace RemoteViewer
 
         private void StartConnection(String address, ushort port = DEFAULT_PORT)
         {
-            mApp.WarningDialogAccepted = true;
             if (!mApp.WarningDialogAccepted && !mPreferenceManager.ViewOnlyEnabled)
             {
                 ShowWarningDialog(address, port);

@@ -73,6 +73,7 @@ namespace RemoteViewer.Tests
         private static void LogIn(Device device, string password)
         {
             device.Tap("gridView_favorite", 1);
+            TestSetup.AcceptWarning(device);
             Assert.True(device.WaitUntil(() => device.Show().StartsWith("dialog AlertDialog \"Login\""), 10000));
             if (password == null)
             {
@@ -184,6 +185,7 @@ namespace RemoteViewer.Tests
                 Assert.Equal(new[] { "item 0 \"Connect\"", "item 1 \"Edit\"", "item 2 \"Remove\"" },
                     device.Show().Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("item ")));
                 device.Item(0);
+                TestSetup.AcceptWarning(device);
                 Assert.True(TestSetup.ViewingRemote(device));
                 device.Back();
                 Assert.True(Opened<DiscoveryActivity>(device));
@@ -223,6 +225,7 @@ namespace RemoteViewer.Tests
                 Assert.True(device.WaitUntil(() => Count(device, "gridView_nearby") == 2, 5000));
                 device.LongPress("gridView_nearby", 1);
                 device.Item(0);
+                TestSetup.AcceptWarning(device);
                 Assert.True(TestSetup.ViewingRemote(device));
                 device.Back();
                 Assert.True(Opened<DiscoveryActivity>(device));
@@ -318,6 +321,36 @@ namespace RemoteViewer.Tests
             Assert.True(TestSetup.Shows(device, "Button WarningOkButton \"Accept\""));
         }
 
+        [Fact]
+        public void TheFirstConnectionWaitsForTheWarningToBeAccepted()
+        {
+            PanelServer panel = TestSetup.StartPanel(Small(new PanelOptions()));
+            try
+            {
+                Device device = TestSetup.StartDiscovery(fresh: true);
+                TestSetup.AddFavourite(device, "Line 8", "127.0.0.1", panel.Options.Port.ToString());
+                device.Tap("gridView_favorite", 1);
+                Assert.True(TestSetup.Shows(device, "Button WarningOkButton \"OK\" disabled"));
+                device.Button("Cancel");
+                Assert.Null(device.TopDialog);
+                Assert.Null(RemoteViewerApplication.Instance.GeniusProtocol);
+
+                device.Tap("gridView_favorite", 1);
+                device.Check("checkbox_warning_checkbox");
+                device.Button("OK");
+                Assert.True(TestSetup.ViewingRemote(device));
+                device.Back();
+                Assert.True(Opened<DiscoveryActivity>(device));
+                // accepted once, it is not asked again
+                device.Tap("gridView_favorite", 1);
+                Assert.True(TestSetup.ViewingRemote(device));
+            }
+            finally
+            {
+                panel.Stop();
+            }
+        }
+
         [Theory]
         [InlineData("disabled", "Remote access is turned off on the panel.")]
         [InlineData("max", "The panel already has as many connections as it allows.")]
@@ -341,6 +374,7 @@ namespace RemoteViewer.Tests
                 Device device = TestSetup.StartDiscovery(fresh: true);
                 TestSetup.AddFavourite(device, "Line 4", "127.0.0.1", port.ToString());
                 device.Tap("gridView_favorite", 1);
+                TestSetup.AcceptWarning(device);
                 Assert.True(device.WaitUntil(() => Toasted(device, toast) == 1, 10000));
                 Assert.Null(device.TopDialog);
             }
@@ -360,6 +394,7 @@ namespace RemoteViewer.Tests
                 Device device = TestSetup.StartDiscovery(fresh: true);
                 Assert.True(device.WaitUntil(() => Count(device, "gridView_nearby") == 2, 5000));
                 device.Tap("gridView_nearby", 1);
+                TestSetup.AcceptWarning(device);
                 Assert.StartsWith("dialog ProgressDialog", device.Show());
                 Assert.NotNull(RemoteViewerApplication.Instance.GeniusProtocol);
                 device.Button("Cancel");
@@ -383,6 +418,7 @@ namespace RemoteViewer.Tests
                 Device device = TestSetup.StartDiscovery(fresh: true);
                 TestSetup.AddFavourite(device, "Line 5", "127.0.0.1", panel.Options.Port.ToString());
                 device.Tap("gridView_favorite", 1);
+                TestSetup.AcceptWarning(device);
                 Assert.True(device.WaitUntil(() => device.Show().StartsWith("dialog AlertDialog \"Update available\""), 10000));
                 device.Button(button);
                 Assert.Null(device.TopDialog);

@@ -149,9 +149,22 @@ namespace RemoteViewer.Tests
                 preferences(AirPreferenceManager.Instance);
             AddFavourite(device, "Panel", "127.0.0.1", port.ToString());
             device.Tap("gridView_favorite", 1);
+            AcceptWarning(device);
             if (!device.WaitUntil(() => device.TopActivity is RemoteViewActivity, 10000))
                 throw new TimeoutException("The remote view did not open: " + device.Show());
             return device;
+        }
+
+        /// <summary>
+        /// Ticks the warning and presses its OK, when a connection shows it (the first one of a
+        /// start, unless view-only mode is on).
+        /// </summary>
+        public static void AcceptWarning(Device device)
+        {
+            if (device.RunOnUi(() => device.TopDialog?.FindViewById(Resource.Id.checkbox_warning_checkbox)) == null)
+                return;
+            device.Check("checkbox_warning_checkbox");
+            device.Button("OK");
         }
 
         /// <summary>
