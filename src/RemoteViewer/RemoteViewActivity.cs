@@ -751,11 +751,13 @@ namespace RemoteViewer
         }
         
         /// <summary>
-        /// The protocol is stopped and destroyed together with the activity.
+        /// The protocol is stopped and destroyed together with the activity, and a retry still
+        /// waiting is dropped.
         /// </summary>
         protected override void OnDestroy()
         {
             base.OnDestroy();
+            mHandler.RemoveMessages(MSG_RETRY_CONNECTION);
             mApp.StopGeniusProtocol(this);
             mApp.DestroyGeniusProtocol();
         }

@@ -363,22 +363,33 @@ namespace RemoteViewer.Tests
         }
 
         [Fact]
+        public void LeavingWhileARetryWaitsDropsTheRetry()
+        {
+            PanelServer panel = StartPanel();
+            try
+            {
+                Device device = Connect(panel);
+                panel.Stop();
+                Assert.True(device.WaitUntil(() => Text(device, "textView_message") == "Connecting 2/20", 10000));
+                device.Back();
+                Assert.True(device.WaitUntil(() => device.TopActivity is DiscoveryActivity, 5000));
+                device.Wait(2000);
+                lock (device.DeviceLog)
+                    Assert.DoesNotContain(device.DeviceLog, l => l.StartsWith("crash:"));
+            }
+            finally
+            {
+                panel.Stop();
+            }
+        }
+
+        [Fact]
         public void TheProgressDialogsCancelClosesTheRemoteView()
         {
             // A panel that answers initialise and configure but sends no frame keeps the remote
             // view's progress dialog up (until the 5 s read timeout).
             var silent = new TcpListener(IPAddress.Loopback, 0);
-            silent.Start();
-            Task<TcpClient> answered = Task.Run(() =>
-            {
-                TcpClient client = silent.AcceptTcpClient();
-                var answer = new MemoryStream();
-                var w = new BinaryWriter(answer);
-                w.Write((ushort)257); w.Write((ushort)4); w.Write((ushort)0); w.Write((ushort)0); w.Write(0UL);
-                w.Write((ushort)259); w.Write((ushort)320); w.Write((ushort)200); w.Write((ushort)1);
-                answer.WriteTo(client.GetStream());
-                return client;
-            });
+            Task<TcpClient> answered = TestSetup.RawPanel(silent, 320, 200, 1);
             try
             {
                 Device device = TestSetup.ConnectRemoteView(((IPEndPoint)silent.LocalEndpoint).Port);
