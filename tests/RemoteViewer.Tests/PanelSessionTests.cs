@@ -4,7 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Android.Graphics;
 using Android.Runtime;
 using HMI;
@@ -187,6 +189,34 @@ namespace RemoteViewer.Tests
                 Assert.Equal(panel.ModeCode, (int)protocol.ColorMode);
                 Assert.True(WaitUntil(() => Shows(panel, listener.Frame)));
             });
+        }
+
+        [Fact]
+        public void AnUncompressedSectionIsCopiedIntoTheFrame()
+        {
+            byte[] pixels = { 1, 2, 3, 4, 5, 6, 7, 8 };
+            var raw = new TcpListener(IPAddress.Loopback, 0);
+            // one update: a single uncompressed (type 1) section with the whole 4x2 grey frame
+            Task<TcpClient> answered = TestSetup.RawPanel(raw, 4, 2, 1, w =>
+            {
+                w.Write((ushort)0x0105); w.Write((ushort)1); w.Write(1u); w.Write((uint)pixels.Length); w.Write(pixels);
+            });
+            RemoteViewerApplication app = NewApp();
+            try
+            {
+                app.CreateGeniusProtocol("127.0.0.1", ((IPEndPoint)raw.LocalEndpoint).Port);
+                var listener = new Listener();
+                app.StartGeniusProtocol(listener);
+                Assert.True(WaitUntil(() => listener.Frames > 0));
+                Assert.Equal(pixels, listener.Frame);
+            }
+            finally
+            {
+                app.DestroyGeniusProtocol();
+                raw.Stop();
+                if (answered.IsCompletedSuccessfully)
+                    answered.Result.Close();
+            }
         }
 
         [Theory]

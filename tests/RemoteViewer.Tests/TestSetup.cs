@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Security;
+using System.Threading.Tasks;
 using Android.Host;
 using HMI.Utils;
 
@@ -136,6 +138,27 @@ namespace RemoteViewer.Tests
             var panel = new Panel.PanelServer(options);
             panel.Start();
             return panel;
+        }
+
+        /// <summary>
+        /// A panel of one connection on the listener's port: it answers initialise (version 4, no
+        /// login) and configure (this size and mode), then writes what more writes, then nothing.
+        /// Close the client it returns and stop the listener when done.
+        /// </summary>
+        public static Task<TcpClient> RawPanel(TcpListener listener, ushort width, ushort height, ushort mode, Action<BinaryWriter> more = null)
+        {
+            listener.Start();
+            return Task.Run(() =>
+            {
+                TcpClient client = listener.AcceptTcpClient();
+                var answer = new MemoryStream();
+                var w = new BinaryWriter(answer);
+                w.Write((ushort)257); w.Write((ushort)4); w.Write((ushort)0); w.Write((ushort)0); w.Write(0UL);
+                w.Write((ushort)259); w.Write(width); w.Write(height); w.Write(mode);
+                more?.Invoke(w);
+                answer.WriteTo(client.GetStream());
+                return client;
+            });
         }
 
         /// <summary>

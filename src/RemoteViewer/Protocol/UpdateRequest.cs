@@ -163,8 +163,8 @@ namespace RemoteViewer.Protocol
 			CompressedDataBuffer.Clear();
 			Stream.ReadBytes(CompressedDataBuffer, (int)remainingLength, 0);
 
-			// Read frame data from the stream
-			Stream.ReadBytes(FrameData, NumBytesPerFrame, 0);
+			// Copy the section's pixels into the frame
+			DecodeRawPixels((int)remainingLength / NumBytesPerPixel);
 		}
 
 		/// <summary>
