@@ -399,8 +399,9 @@ namespace RemoteViewer
 
         public override bool OnTouchEvent(MotionEvent ev)
 		{
-            // Secondary-finger PointerDown and PointerUp fall to default, so ownership changes
-            // only on the first finger's Down and on the last finger's Up or a Cancel.
+            // Secondary-finger PointerDown falls to default, so ownership is taken only on the
+            // first finger's Down; it ends on the last finger's Up, a Cancel, or a PointerUp of
+            // the tracked finger.
             switch(ev.ActionMasked)
 			{
 			    case MotionEventActions.Move:
@@ -408,9 +409,10 @@ namespace RemoteViewer
 			
 			    case MotionEventActions.Cancel:
 			    case MotionEventActions.Up:
+			    case MotionEventActions.PointerUp:
                     // The handle is reset first, then the pointer is freed so that a new Down can
                     // be accepted.
-                    if (pointerId != INVALID_POINTER_ID)
+                    if (pointerId != INVALID_POINTER_ID && (ev.ActionMasked != MotionEventActions.PointerUp || ev.GetPointerId(ev.ActionIndex) == pointerId))
                         {
                             returnHandleToCenter();
                             setPointerId(INVALID_POINTER_ID);

@@ -99,6 +99,8 @@ namespace Android.Views
 
 		public MotionEventActions Action { get; }
 		public MotionEventActions ActionMasked { get { return Action & MotionEventActions.Mask; } }
+		/// <summary>The index of the finger that a PointerDown or PointerUp is about.</summary>
+		public int ActionIndex { get { return ((int)Action >> 8) & 0xff; } }
 		public float GetX() { return pointers[0].x; }
 		public float GetY() { return pointers[0].y; }
 		public float GetX(int pointerIndex) { return pointers[pointerIndex].x; }
