@@ -193,13 +193,19 @@ namespace RemoteViewer.Protocol
 			}
 		}
 
+		/// <summary>
+		/// Ends when communication stops or a new connection brings new semaphores, so no
+		/// decode thread waits for a frame that will not come.
+		/// </summary>
 		private void DecodeBufferData()
 		{
-			while (!isStopRequested)
+			Semaphore frameAvailable = FrameAvailable, frameComplete = FrameComplete;
+			while (!isStopRequested && frameAvailable == FrameAvailable)
 			{
-				FrameAvailable.WaitOne();
+				if (!frameAvailable.WaitOne(RequestTimeoutMS))
+					continue;
 				NotifyNewFrame(frameData);
-				FrameComplete.Release();
+				frameComplete.Release();
 			}
 		}
 
