@@ -120,8 +120,8 @@ namespace RemoteViewer
 		}
 
 		/// <summary>
-		/// The started flag is not reset here, so after a later create, StartGeniusProtocol will
-		/// not start communication until StopGeniusProtocol has run.
+		/// The started flag is reset too, so a protocol created later is started by
+		/// StartGeniusProtocol.
 		/// </summary>
 		public void DestroyGeniusProtocol()
 		{
@@ -130,6 +130,7 @@ namespace RemoteViewer
 				GeniusProtocol.StopCommunication();
 				GeniusProtocol.AbortConnection();
 				GeniusProtocol = null;
+				isGeniusProtocolStarted = false;
 			}
 		}
 	}
