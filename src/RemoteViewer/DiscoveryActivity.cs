@@ -24,7 +24,7 @@ namespace RemoteViewer
     /// Orientation changes do not recreate the activity; OnConfigurationChanged rebuilds the action
     /// bar instead.
     /// </summary>
-    [Activity(ConfigurationChanges = ConfigChanges.Orientation, Label = "@string/app_name", MainLauncher = false, Icon = "@drawable/mobile_icon_ixvivan")]
+    [Activity(ConfigurationChanges = ConfigChanges.Orientation | ConfigChanges.ScreenSize, Label = "@string/app_name", MainLauncher = false, Icon = "@drawable/mobile_icon_ixvivan")]
     public class DiscoveryActivity : Activity, IProtocolListener
     {
         private const String TAG = "DiscoveryActivity";

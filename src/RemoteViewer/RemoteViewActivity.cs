@@ -22,7 +22,7 @@ namespace RemoteViewer
     /// Orientation changes are handled in OnConfigurationChanged, so the activity and its
     /// connection are not recreated.
     /// </summary>
-    [Activity(ConfigurationChanges = Android.Content.PM.ConfigChanges.Orientation)]
+    [Activity(ConfigurationChanges = Android.Content.PM.ConfigChanges.Orientation | Android.Content.PM.ConfigChanges.ScreenSize)]
     public class RemoteViewActivity : Activity, IProtocolListener
     {
         private static readonly String TAG = "RemoteViewActivity";

@@ -14,7 +14,7 @@ using Android.Views;
 
 namespace RemoteViewer
 {
-    [Activity(Label = "WB Remote", Icon = "@drawable/mobile_icon_ixvivan", MainLauncher = true, NoHistory = true, ConfigurationChanges = Android.Content.PM.ConfigChanges.Orientation)]
+    [Activity(Label = "WB Remote", Icon = "@drawable/mobile_icon_ixvivan", MainLauncher = true, NoHistory = true, ConfigurationChanges = Android.Content.PM.ConfigChanges.Orientation | Android.Content.PM.ConfigChanges.ScreenSize)]
     public class SplashActivity : Activity
 	{
 		/// <summary>
