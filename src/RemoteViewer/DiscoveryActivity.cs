@@ -175,7 +175,7 @@ namespace RemoteViewer
                 if (e.Position > 0)
                 {
                     // regular item pressed - connect to server
-                    StartConnection(nearbyAdapter[e.Position].HostString, DEFAULT_PORT);
+                    StartConnection(nearbyAdapter[e.Position].HostString, nearbyAdapter[e.Position].RemoteDisplayPort);
                 }
                 else
                 {

@@ -396,7 +396,7 @@ namespace RemoteViewer.Tests
                 device.Tap("gridView_nearby", 1);
                 TestSetup.AcceptWarning(device);
                 Assert.StartsWith("dialog ProgressDialog", device.Show());
-                Assert.NotNull(RemoteViewerApplication.Instance.GeniusProtocol);
+                Assert.Equal(panel.Options.Port, RemoteViewerApplication.Instance.GeniusProtocol.Port);
                 device.Button("Cancel");
                 Assert.Null(device.TopDialog);
                 Assert.Null(RemoteViewerApplication.Instance.GeniusProtocol);
