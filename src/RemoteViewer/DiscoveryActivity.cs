@@ -1012,6 +1012,7 @@ namespace RemoteViewer
             mDiscoveryManager.DiscoveryComplete -= discoveryComplete;
             mDiscoveryManager.DiscoveryListUpdate -= discoveryUpdate;
             mFavoriteManager.FavoriteListUpdate -= favoriteUpdate;
+            mThumbnailManager.ThumbnailUpdated -= thumbnailUpdate;
         }
 
         protected override void OnStop()

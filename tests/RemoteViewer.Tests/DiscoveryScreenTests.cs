@@ -189,6 +189,9 @@ namespace RemoteViewer.Tests
                 Assert.True(TestSetup.ViewingRemote(device));
                 device.Back();
                 Assert.True(Opened<DiscoveryActivity>(device));
+                // paused and resumed, the screen still listens for thumbnails once
+                var thumbnailHandlers = (Delegate)typeof(ThumbnailManager).GetField("mThumbnailUpdated", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ThumbnailManager.Instance);
+                Assert.Single(thumbnailHandlers.GetInvocationList());
 
                 device.LongPress("gridView_favorite", 1);
                 device.Item(1);
