@@ -961,7 +961,9 @@ namespace RemoteViewer
 
                         if (mBeepWhenTouch)
                         {
-                            MediaPlayer.Create(mContext, Resource.Raw.beep).Start();
+                            MediaPlayer beep = MediaPlayer.Create(mContext, Resource.Raw.beep);
+                            beep.Completion += (s, e) => beep.Release();
+                            beep.Start();
                         }
                     }
                     break;

@@ -342,11 +342,13 @@ namespace Android.Media
 {
 	public enum Stream { Music = 3 }
 
-	/// <summary>Plays nothing: records the raw resource's name when started.</summary>
+	/// <summary>Plays nothing: records the raw resource's name when started, ends at once, and records its release.</summary>
 	public class MediaPlayer : Java.Lang.Object
 	{
 		readonly string name;
 		MediaPlayer(string name) { this.name = name; }
+
+		public event EventHandler Completion;
 
 		public static MediaPlayer Create(Context context, int resid)
 		{
@@ -357,6 +359,12 @@ namespace Android.Media
 			return new MediaPlayer(n.name);
 		}
 
-		public void Start() { Device.Current.Record(name); }
+		public void Start()
+		{
+			Device.Current.Record(name);
+			Device.Current.Looper.Post(() => Completion?.Invoke(this, EventArgs.Empty));
+		}
+
+		public void Release() { Device.Current.Record(name + " released"); }
 	}
 }

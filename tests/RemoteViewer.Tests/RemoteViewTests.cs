@@ -203,6 +203,7 @@ namespace RemoteViewer.Tests
                 Assert.True(device.WaitUntil(() => TestSetup.Lines(panel, "touch ").Length == 2, 5000));
                 Assert.Equal(new[] { "touch down 200 100", "touch up 200 100" }, TestSetup.Lines(panel, "touch "));
                 Assert.Equal(1, Logged(device, "beep"));
+                Assert.True(device.WaitUntil(() => Logged(device, "beep released") == 1, 5000));
                 // the panel marks the touched point; its next frame shows the mark
                 Assert.True(device.WaitUntil(() => ShowsPanel(device, panel), 5000));
 
