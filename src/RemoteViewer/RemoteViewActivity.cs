@@ -212,6 +212,10 @@ namespace RemoteViewer
                             {
                                 secondFingerDown = false;
                                 moving = false;
+                                touchDownTriggered = false;
+                                // The finger left down pans on from where it is now.
+                                point0LastTouchX = args.Event.GetX(args.Event.ActionIndex == 0 ? 1 : 0);
+                                point0LastTouchY = args.Event.GetY(args.Event.ActionIndex == 0 ? 1 : 0);
                                 timer.Schedule(new waitForSecondFinger(mContext, sender, args, MotionEventActions.Up, args.Event.GetX(), args.Event.GetY()), TOUCHDELAY_MS);
                             }
                             

@@ -256,6 +256,10 @@ namespace RemoteViewer.Tests
                 device.Touch(Screen, "move", 440, 400, 840, 400);
                 Hold(device);
                 device.Touch(Screen, "up2", 440, 400, 840, 400);
+                // the finger left down pans on from where it is: there and back leaves the image
+                device.Touch(Screen, "move", 460, 400);
+                device.Touch(Screen, "move", 440, 400);
+                Hold(device);
                 device.Touch(Screen, "up", 440, 400);
                 AssertPlacement(device, -640, -400, 8);
 
