@@ -25,6 +25,9 @@ namespace RemoteViewer
 		public void splashPauseThread()
 		{
 			splashPauseEWH.WaitOne(3000);
+			// Left by back (or, having no history, by leaving it) before then: nothing opens.
+			if (IsFinishing)
+				return;
 			// Runs on the background thread once the wait ends, by timeout or touch, and clears
 			// the orientation lock set in OnCreate.
 			RequestedOrientation = ScreenOrientation.Unspecified;

@@ -60,7 +60,7 @@ namespace Android.App
 		public IWindowManager WindowManager { get { return new Android.Views.WindowManager(Device); } }
 		public Window Window { get { return new Window(); } }
 		public LayoutInflater LayoutInflater { get { return new LayoutInflater(this); } }
-		internal bool IsFinishing { get; private set; }
+		public bool IsFinishing { get; private set; }
 		internal bool NoHistory { get { return GetType().GetCustomAttributes(typeof(ActivityAttribute), false).Cast<ActivityAttribute>().Any(a => a.NoHistory); } }
 
 		ScreenOrientation requestedOrientation = ScreenOrientation.Unspecified;
