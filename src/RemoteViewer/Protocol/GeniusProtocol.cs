@@ -309,7 +309,7 @@ namespace RemoteViewer.Protocol
 				}
 				tcpClient.EndConnect(result);
 			}
-			catch
+			catch (Exception e) when (!(e is ProtocolException))
 			{
 				throw new ProtocolException(ProtocolError.ConnectionError);
 			}

@@ -42,7 +42,7 @@ namespace RemoteViewer.Protocol
 						else
 							bytesReadTotal += read;
 					}
-					catch
+					catch (Exception e) when (!(e is ProtocolException))
 					{
 						throw new ProtocolException(ProtocolError.ProtocolError);
 					}
