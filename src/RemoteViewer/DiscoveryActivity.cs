@@ -960,6 +960,7 @@ namespace RemoteViewer
         /// </summary>
         protected override void OnSaveInstanceState(Bundle SavedInstanceState)
         {
+            base.OnSaveInstanceState(SavedInstanceState);
             SavedInstanceState.PutBoolean("IsWarningDialogShowing", mIsWarningDialogShowing);
             SavedInstanceState.PutBoolean("IsCheckboxChecked", mIsCheckboxChecked);
             SavedInstanceState.PutString("WarningDialogAddress", mWarningDialogAddress);
