@@ -180,7 +180,8 @@ namespace RemoteViewer
                             // A Down or Up is not sent at once. It is queued TOUCHDELAY_MS later,
                             // and by then secondFingerDown or moving may veto it inside
                             // imageViewTouched.
-                            timer = new Java.Util.Timer();
+                            if (timer == null)
+                                timer = new Java.Util.Timer();
                             timer.Schedule(new waitForSecondFinger(mContext, sender, args, MotionEventActions.Down, args.Event.GetX(), args.Event.GetY()), TOUCHDELAY_MS);
 
                             break;
@@ -755,13 +756,15 @@ namespace RemoteViewer
         }
         
         /// <summary>
-        /// The protocol is stopped and destroyed together with the activity, and a retry still
-        /// waiting is dropped.
+        /// The protocol is stopped and destroyed together with the activity, and a retry or touch
+        /// still waiting is dropped.
         /// </summary>
         protected override void OnDestroy()
         {
             base.OnDestroy();
             mHandler.RemoveMessages(MSG_RETRY_CONNECTION);
+            if (timer != null)
+                timer.Cancel();
             mApp.StopGeniusProtocol(this);
             mApp.DestroyGeniusProtocol();
         }
@@ -809,16 +812,16 @@ namespace RemoteViewer
 
         /// <summary>
         /// Repacks 3-byte pixels into the 4-byte layout, keeping byte order and appending 255 as
-        /// the fourth byte. The bitmap and buffer are created once and reused, so their size stays
-        /// fixed to the screen size at the first frame. Example: a 800x480 screen needs 1,536,000
-        /// buffer bytes for 1,152,000 input bytes.
+        /// the fourth byte. The bitmap (made again after another mode's) and buffer are created
+        /// once and reused, so their size stays fixed to the screen size at the first frame.
+        /// Example: a 800x480 screen needs 1,536,000 buffer bytes for 1,152,000 input bytes.
         /// </summary>
         public Bitmap ConvertRGB(byte[] data) {
 
             if(data.Length == 0)
                 return null;
 
-            if(bm == null) {
+            if(bm == null || bm.GetConfig() != Bitmap.Config.Argb8888 || !bm.IsMutable) {
                 bm = Bitmap.CreateBitmap(mApp.GeniusProtocol.ScreenWidth,
                                          mApp.GeniusProtocol.ScreenHeight,
                                          Bitmap.Config.Argb8888);
@@ -862,9 +865,9 @@ namespace RemoteViewer
             if(data.Length == 0)
                 return null;
 
-            // bm is shared with the RGB888 and JPEG paths, so its config is fixed by whichever
-            // converter runs first.
-            if (bm == null) {
+            // bm is shared with the RGB888 and JPEG paths, so one of another config, or a decoded
+            // JPEG (immutable), is replaced.
+            if (bm == null || bm.GetConfig() != Bitmap.Config.Rgb565 || !bm.IsMutable) {
                 bm = Bitmap.CreateBitmap(mApp.GeniusProtocol.ScreenWidth,
                         mApp.GeniusProtocol.ScreenHeight,
                         Bitmap.Config.Rgb565);

@@ -171,6 +171,9 @@ namespace Android.Graphics
 
 		public int Width { get; }
 		public int Height { get; }
+		/// <summary>Decoded bitmaps are immutable, as on Android.</summary>
+		public bool IsMutable { get; private set; } = true;
+		public Config GetConfig() { return config; }
 
 		public static Bitmap CreateBitmap(int width, int height, Config config) { return new Bitmap(width, height, config); }
 
@@ -204,7 +207,7 @@ namespace Android.Graphics
 
 		internal static Bitmap FromRgba(byte[] rgba, int width, int height)
 		{
-			var bm = new Bitmap(width, height, Config.Argb8888);
+			var bm = new Bitmap(width, height, Config.Argb8888) { IsMutable = false };
 			Array.Copy(rgba, bm.Pixels, bm.Pixels.Length);
 			return bm;
 		}

@@ -76,13 +76,19 @@ namespace Java.Util
 	public class Timer : Java.Lang.Object
 	{
 		readonly Android.Host.Looper looper = new Android.Host.Looper("Timer", null);
+		volatile bool cancelled;
 
 		public void Schedule(TimerTask task, long delay)
 		{
 			if (delay < 0)
 				throw new ArgumentException("Negative delay.");
-			looper.Post(task.Run, delay);
+			if (cancelled)
+				throw new InvalidOperationException("Timer already cancelled.");
+			looper.Post(() => { if (!cancelled) task.Run(); }, delay);
 		}
+
+		/// <summary>Drops the tasks still waiting; the timer takes no more.</summary>
+		public void Cancel() { cancelled = true; }
 	}
 }
 
