@@ -215,8 +215,9 @@ namespace RemoteViewer
                                 moving = false;
                                 touchDownTriggered = false;
                                 // The finger left down pans on from where it is now.
-                                point0LastTouchX = args.Event.GetX(args.Event.ActionIndex == 0 ? 1 : 0);
-                                point0LastTouchY = args.Event.GetY(args.Event.ActionIndex == 0 ? 1 : 0);
+                                int leftDown = args.Event.ActionIndex == 0 ? 1 : 0;
+                                point0LastTouchX = args.Event.GetX(leftDown);
+                                point0LastTouchY = args.Event.GetY(leftDown);
                                 timer.Schedule(new waitForSecondFinger(mContext, sender, args, MotionEventActions.Up, args.Event.GetX(), args.Event.GetY()), TOUCHDELAY_MS);
                             }
                             
