@@ -392,10 +392,16 @@ namespace RemoteViewer.Tests
         public void CancelOnTheProgressTearsTheConnectionDown()
         {
             PanelServer panel = TestSetup.StartPanel();
+            TcpListener silent = null;
             try
             {
                 Device device = TestSetup.StartDiscovery(fresh: true);
                 Assert.True(device.WaitUntil(() => Count(device, "gridView_nearby") == 2, 5000));
+                // the listed panel's port now takes connections but answers nothing, so the
+                // progress stays up (until the 5 s read timeout)
+                panel.Stop();
+                silent = new TcpListener(IPAddress.Any, panel.Options.Port);
+                silent.Start();
                 device.Tap("gridView_nearby", 1);
                 TestSetup.AcceptWarning(device);
                 Assert.StartsWith("dialog ProgressDialog", device.Show());
@@ -407,6 +413,7 @@ namespace RemoteViewer.Tests
             finally
             {
                 panel.Stop();
+                silent?.Stop();
             }
         }
 
