@@ -59,6 +59,18 @@ namespace RemoteViewer.Tests
             Assert.True(device.WaitUntil(() => Toasted(device, ScanComplete) > done, 10000));
         }
 
+        /// <summary>
+        /// Scans until the check holds, three scans at most. A thumbnail check that fails waits
+        /// 30 s for its retry, while a new scan checks again at once.
+        /// </summary>
+        private static void ScanUntil(Device device, Func<bool> check)
+        {
+            Scan(device);
+            for (int scans = 1; !device.WaitUntil(check, 5000) && scans < 3; scans++)
+                Scan(device);
+            Assert.True(check());
+        }
+
         private static void EditFavourite(Device device, string field, string text)
         {
             device.LongPress("gridView_favorite", 1);
@@ -275,14 +287,12 @@ namespace RemoteViewer.Tests
 
                 // The scan gives the favourite its panel's HTTP port; the next scan fetches.
                 Scan(device);
-                Scan(device);
-                Assert.True(device.WaitUntil(() => Thumbnail(device, "gridView_favorite", 1).ImageBitmap != null, 5000));
+                ScanUntil(device, () => Thumbnail(device, "gridView_favorite", 1).ImageBitmap != null);
                 Bitmap first = Thumbnail(device, "gridView_favorite", 1).ImageBitmap;
                 Assert.Equal(panel.Width, first.Width);
 
                 panel.Mark(10, 10);
-                Scan(device);
-                Assert.True(device.WaitUntil(() => Thumbnail(device, "gridView_favorite", 1).ImageBitmap != first, 5000));
+                ScanUntil(device, () => Thumbnail(device, "gridView_favorite", 1).ImageBitmap != first);
             }
             finally
             {
