@@ -85,11 +85,11 @@ namespace HMI
 
 		private void DoDiscovery(DiscoverableServices findService)
 		{
-			int gotoDiscoveryThreadId;
+			int thisDiscoveryThreadId;
 			lock (mutex)
 			{
 				++DiscoveryClient.activeDiscoveryThreadId;
-				gotoDiscoveryThreadId = DiscoveryClient.activeDiscoveryThreadId;
+				thisDiscoveryThreadId = DiscoveryClient.activeDiscoveryThreadId;
 			}
 
 			List<IPAddress> localIPs = new List<IPAddress>();
@@ -112,7 +112,7 @@ namespace HMI
 				byte[] query_v2 = GenerateV02Query(findService);
 				byte[] query_v1 = GenerateV01Query(findServicesMask);
 
-				bool sentQueryV01OnAnySocket = false;
+				bool sentQueryOnAnySocket = false;
 
 				List<IPAddress> activeIPs = new List<IPAddress>();
 				foreach (var ip in localIPs)
@@ -142,7 +142,7 @@ namespace HMI
 						continue;
 					}
 
-					sentQueryV01OnAnySocket = true;
+					sentQueryOnAnySocket = true;
 
 					byte[] buff = new byte[MAX_MESSAGE_LENGTH];
 					const int maxWaitInMicroSec = 2000000; // 2 second timeout
@@ -157,8 +157,7 @@ namespace HMI
 							}
 						}
 
-						EndPoint remote = new IPEndPoint(IPAddress.Any, 0);
-						EndPoint recvRemote = remote;
+						EndPoint recvRemote = new IPEndPoint(IPAddress.Any, 0);
 						Array.Clear(buff, 0, buff.Length);
 						
 						try
@@ -171,8 +170,8 @@ namespace HMI
 							break;
 						}
 
-						int version = buff[0] << 8 | buff[1];
-						if (version != RESPONSE_HEADER)
+						int header = buff[0] << 8 | buff[1];
+						if (header != RESPONSE_HEADER)
 						{
 							continue;
 						}
@@ -187,7 +186,7 @@ namespace HMI
 								return;
 							}
 
-							if (gotoDiscoveryThreadId == DiscoveryClient.activeDiscoveryThreadId) // check if ___this___ thread is still in-progress or if ___new___ thread started, but still didn't finish
+							if (thisDiscoveryThreadId == DiscoveryClient.activeDiscoveryThreadId) // check if ___this___ thread is still in-progress or if ___new___ thread started, but still didn't finish
 							{
 								if (!activeIPs.Contains(remoteAddress))
 								{
@@ -214,12 +213,12 @@ namespace HMI
 
 				lock (mutex)
 				{
-					if (gotoDiscoveryThreadId == DiscoveryClient.activeDiscoveryThreadId)
+					if (thisDiscoveryThreadId == DiscoveryClient.activeDiscoveryThreadId)
 					{
 						if (IsDiscoveryInProgress == false)
 							return;
 
-						if (sentQueryV01OnAnySocket)
+						if (sentQueryOnAnySocket)
 							OnDiscoveryComplete(new DiscoveryCompleteEventArgs(DiscoveryState.DISCOVERY_COMPLETE));
 						else
 							OnDiscoveryComplete(new DiscoveryCompleteEventArgs(DiscoveryState.NETWORK_FAILURE));
@@ -266,14 +265,14 @@ namespace HMI
                     {
                         case SERVICE_AIR:
                         case SERVICE_AIR_IXVIVAN:
-                            air = (JsonObject)srvObj;
+                            air = srvObj;
 
                             if (findService.HasFlag(DiscoverableServices.REMOTEVIEWER) || findService.HasFlag(DiscoverableServices.REMOTEVIEWER_IXVIVAN))
                                 validRemoteApplication = true;
                             break;
 
                         case SERVICE_AIRPLUS:
-                            airplus = (JsonObject)srvObj;
+                            airplus = srvObj;
                             if (findService.HasFlag(DiscoverableServices.TABLETTARGET))
                                 validRemoteApplication = true;
                             break;
@@ -368,8 +367,8 @@ namespace HMI
             byte[] retArray = new byte[6 + jsonAsBytes.Length];
             retArray[0] = 0xfe; /* QUERY_HEADER high byte */
             retArray[1] = 0xed; /* QUERY_HEADER low byte */
-            retArray[2] = 0x00; /* major */
-            retArray[3] = 0x02; /* minor version */
+            retArray[2] = DISCOVERY_VERSION_MAJOR;
+            retArray[3] = DISCOVERY_VERSION_MINOR;
             retArray[4] = (byte)(jsonAsBytes.Length >> 8);
             retArray[5] = (byte)(jsonAsBytes.Length);
             Array.Copy(jsonAsBytes, 0, retArray, 6, jsonAsBytes.Length);
@@ -455,9 +454,7 @@ namespace HMI
 
 				if (IPAddress.TryParse(ipAddress, out parsedIpAddress))
 				{
-					byte[] bytes = parsedIpAddress.GetAddressBytes();
-					uint firstOctet = (uint)bytes[0];
-					return firstOctet;
+					return parsedIpAddress.GetAddressBytes()[0];
 				}
 				else
 					return 255;
