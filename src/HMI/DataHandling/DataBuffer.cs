@@ -214,8 +214,8 @@ namespace HMI.DataHandling
 		/// </summary>
 		protected bool ReorderBytes(byte[] b, ByteOrder byteOrder)
 		{
-			bool flag = BitConverter.IsLittleEndian;
-			if ((byteOrder == ByteOrder.LittleEndian && flag) || (byteOrder == ByteOrder.BigEndian && !flag))
+			bool hostIsLittleEndian = BitConverter.IsLittleEndian;
+			if ((byteOrder == ByteOrder.LittleEndian && hostIsLittleEndian) || (byteOrder == ByteOrder.BigEndian && !hostIsLittleEndian))
 			{
 				return true;
 			}
@@ -226,9 +226,9 @@ namespace HMI.DataHandling
 				case ByteOrder.BigEndian:
 				case ByteOrder.LittleEndian:
 				{
-					byte b2 = b[0];
+					byte temp = b[0];
 					b[0] = b[1];
-					b[1] = b2;
+					b[1] = temp;
 					return true;
 				}
 				default:
@@ -237,56 +237,56 @@ namespace HMI.DataHandling
 			}
 			if (b.Length == 4)
 			{
+				byte b0;
+				byte b1;
+				byte b2;
 				byte b3;
-				byte b4;
-				byte b5;
-				byte b6;
 				switch (byteOrder)
 				{
 				case ByteOrder.BigEndian:
-					b3 = b[0];
-					b4 = b[1];
-					b5 = b[2];
-					b6 = b[3];
+					b0 = b[0];
+					b1 = b[1];
+					b2 = b[2];
+					b3 = b[3];
 					break;
 				case ByteOrder.LittleEndian:
-					b3 = b[3];
-					b4 = b[2];
-					b5 = b[1];
-					b6 = b[0];
+					b0 = b[3];
+					b1 = b[2];
+					b2 = b[1];
+					b3 = b[0];
 					break;
 				// The host-order copy is first gathered into most-significant-first order. On a
 				// little-endian host, the host bytes 44 33 22 11 of 0x11223344 become 22 11 44 33.
 				case ByteOrder.LittleEndianHighWordFirst:
-					b3 = b[1];
-					b4 = b[0];
-					b5 = b[3];
-					b6 = b[2];
+					b0 = b[1];
+					b1 = b[0];
+					b2 = b[3];
+					b3 = b[2];
 					break;
 				case ByteOrder.BigEndianLowWordFirst:
-					b3 = b[2];
-					b4 = b[3];
-					b5 = b[0];
-					b6 = b[1];
+					b0 = b[2];
+					b1 = b[3];
+					b2 = b[0];
+					b3 = b[1];
 					break;
 				default:
 					return false;
 				}
 				// BitConverter on a little-endian host expects least-significant first, so the
 				// gathered bytes are written back reversed.
-				if (flag)
+				if (hostIsLittleEndian)
 				{
-					b[0] = b6;
-					b[1] = b5;
-					b[2] = b4;
-					b[3] = b3;
+					b[0] = b3;
+					b[1] = b2;
+					b[2] = b1;
+					b[3] = b0;
 				}
 				else
 				{
-					b[0] = b3;
-					b[1] = b4;
-					b[2] = b5;
-					b[3] = b6;
+					b[0] = b0;
+					b[1] = b1;
+					b[2] = b2;
+					b[3] = b3;
 				}
 				return true;
 			}
@@ -294,82 +294,82 @@ namespace HMI.DataHandling
 			{
 				return false;
 			}
-			byte b7;
-			byte b8;
-			byte b9;
-			byte b10;
-			byte b11;
-			byte b12;
-			byte b13;
-			byte b14;
+			byte byte0;
+			byte byte1;
+			byte byte2;
+			byte byte3;
+			byte byte4;
+			byte byte5;
+			byte byte6;
+			byte byte7;
 			switch (byteOrder)
 			{
 			case ByteOrder.BigEndian:
-				b7 = b[0];
-				b8 = b[1];
-				b9 = b[2];
-				b10 = b[3];
-				b11 = b[4];
-				b12 = b[5];
-				b13 = b[6];
-				b14 = b[7];
+				byte0 = b[0];
+				byte1 = b[1];
+				byte2 = b[2];
+				byte3 = b[3];
+				byte4 = b[4];
+				byte5 = b[5];
+				byte6 = b[6];
+				byte7 = b[7];
 				break;
 			case ByteOrder.LittleEndian:
-				b7 = b[7];
-				b8 = b[6];
-				b9 = b[5];
-				b10 = b[4];
-				b11 = b[3];
-				b12 = b[2];
-				b13 = b[1];
-				b14 = b[0];
+				byte0 = b[7];
+				byte1 = b[6];
+				byte2 = b[5];
+				byte3 = b[4];
+				byte4 = b[3];
+				byte5 = b[2];
+				byte6 = b[1];
+				byte7 = b[0];
 				break;
 			// Keeps the two bytes inside each 16-bit word and reverses the order of the four
 			// words.
 			case ByteOrder.LittleEndianHighWordFirst:
-				b7 = b[1];
-				b8 = b[0];
-				b9 = b[3];
-				b10 = b[2];
-				b11 = b[5];
-				b12 = b[4];
-				b13 = b[7];
-				b14 = b[6];
+				byte0 = b[1];
+				byte1 = b[0];
+				byte2 = b[3];
+				byte3 = b[2];
+				byte4 = b[5];
+				byte5 = b[4];
+				byte6 = b[7];
+				byte7 = b[6];
 				break;
 			case ByteOrder.BigEndianLowWordFirst:
-				b7 = b[6];
-				b8 = b[7];
-				b9 = b[4];
-				b10 = b[5];
-				b11 = b[2];
-				b12 = b[3];
-				b13 = b[0];
-				b14 = b[1];
+				byte0 = b[6];
+				byte1 = b[7];
+				byte2 = b[4];
+				byte3 = b[5];
+				byte4 = b[2];
+				byte5 = b[3];
+				byte6 = b[0];
+				byte7 = b[1];
 				break;
 			default:
 				return false;
 			}
-			if (flag)
+			if (hostIsLittleEndian)
 			{
-				b[0] = b14;
-				b[1] = b13;
-				b[2] = b12;
-				b[3] = b11;
-				b[4] = b10;
-				b[5] = b9;
-				b[6] = b8;
-				b[7] = b7;
+				b[0] = byte7;
+				b[1] = byte6;
+				b[2] = byte5;
+				b[3] = byte4;
+				b[4] = byte3;
+				b[5] = byte2;
+				b[6] = byte1;
+				b[7] = byte0;
 			}
 			else
 			{
-				b[0] = b7;
-				b[1] = b8;
-				b[2] = b9;
-				b[3] = b10;
-				b[4] = b11;
-				b[5] = b12;
-				b[6] = b13;
-				b[7] = b14;
+				b[0] = byte0;
+				b[1] = byte1;
+				b[2] = byte2;
+				b[3] = byte3;
+				b[4] = byte4;
+				b[5] = byte5;
+				b[6] = byte6;
+				b[7] = byte7;
 			}
 			return true;
 		}
@@ -571,9 +571,9 @@ namespace HMI.DataHandling
 			switch (byteOrder)
 			{
 			case ByteOrder.BigEndian:
-				return (short)((int)bytes[0] << 8 | (int)bytes[1]);
+				return (short)(bytes[0] << 8 | bytes[1]);
 			case ByteOrder.LittleEndian:
-				return (short)((int)bytes[1] << 8 | (int)bytes[0]);
+				return (short)(bytes[1] << 8 | bytes[0]);
 			default:
 				throw new Exception("Cannot DecodeShort: Invalid ByteOrder specified");
 			}
@@ -611,9 +611,9 @@ namespace HMI.DataHandling
 			switch (byteOrder)
 			{
 			case ByteOrder.BigEndian:
-				return (ushort)((int)bytes[0] << 8 | (int)bytes[1]);
+				return (ushort)(bytes[0] << 8 | bytes[1]);
 			case ByteOrder.LittleEndian:
-				return (ushort)((int)bytes[1] << 8 | (int)bytes[0]);
+				return (ushort)(bytes[1] << 8 | bytes[0]);
 			default:
 				throw new Exception("Cannot DecodeUshort: Invalid ByteOrder specified");
 			}
@@ -640,20 +640,19 @@ namespace HMI.DataHandling
 		/// </summary>
 		public DateTime DecodeUnixTimestamp(ByteOrder byteOrder)
 		{
-			long num = (long)((ulong)this.DecodeUint(byteOrder));
-			if (num == 0L)
+			long seconds = this.DecodeUint(byteOrder);
+			if (seconds == 0L)
 			{
 				return default(DateTime);
 			}
-			return this.UTCBaseTime.Add(new TimeSpan(num * 10000000L));
+			return this.UTCBaseTime.Add(new TimeSpan(seconds * TimeSpan.TicksPerSecond));
 		}
 
 		public bool EncodeUnixTimestamp(DateTime value, ByteOrder byteOrder)
 		{
 			// Fractional seconds are dropped by the cast. Kind is not consulted, so a local-time
 			// value is measured from the UTC base as if it were UTC.
-			uint value2 = (uint)(value - this.UTCBaseTime).TotalSeconds;
-			return this.EncodeUint(value2, byteOrder);
+			return this.EncodeUint((uint)(value - this.UTCBaseTime).TotalSeconds, byteOrder);
 		}
 	}
 }

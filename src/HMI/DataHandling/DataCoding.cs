@@ -27,8 +27,8 @@ namespace HMI.DataHandling
     BigEndian = 1,
     LittleEndian = 2,
     BigEndianLowWordFirst = 3,
-    BigEndianHighWordFirst = (BigEndian),
-    LittleEndianLowWordFirst = ((int)LittleEndian),
+    BigEndianHighWordFirst = BigEndian,
+    LittleEndianLowWordFirst = LittleEndian,
     LittleEndianHighWordFirst = 4,
   }
 
