@@ -6,29 +6,29 @@ namespace HMI
 	[System.ComponentModel.DesignerCategory("")]
 	public class NoKeepAliveWebClient : WebClient
 	{
-		private int mTimeoutCounter;
+		private int mTimeout;
 
 		protected override WebRequest GetWebRequest(Uri address)
 		{ 
-			var vReturnWebRequest = base.GetWebRequest(address);
-			if (vReturnWebRequest is HttpWebRequest) 
+			var request = base.GetWebRequest(address);
+			if (request is HttpWebRequest) 
 			{
-				((HttpWebRequest)vReturnWebRequest).KeepAlive = false;
+				((HttpWebRequest)request).KeepAlive = false;
 			}
-			vReturnWebRequest.Timeout = mTimeoutCounter;
-			return vReturnWebRequest; 
+			request.Timeout = mTimeout;
+			return request; 
 		}
 
 		public int Timeout 
 		{
 			get
 			{
-				return mTimeoutCounter;
+				return mTimeout;
 			}
 
 			set
 			{
-				mTimeoutCounter = value;
+				mTimeout = value;
 			}
 		}
 
@@ -38,7 +38,7 @@ namespace HMI
 
 		public NoKeepAliveWebClient(int timeout)
 		{
-			mTimeoutCounter = timeout;
+			mTimeout = timeout;
 		}
 	}
 }

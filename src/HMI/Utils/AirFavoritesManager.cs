@@ -114,7 +114,7 @@ namespace HMI.Utils
 		public void AddDiscoveryToFavorites(AirApplication app)
 		{
 			// Discovery items do not have a user name.
-			((AirApplication)app).CreateUserInfo(null);
+			app.CreateUserInfo(null);
 			
             // Duplicates are not checked here.
             lock (this.favoriteList) 

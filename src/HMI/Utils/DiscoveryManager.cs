@@ -122,8 +122,7 @@ namespace HMI.Utils
 		{
 			lock( dataMutex )
 			{
-				var tmp = new List<RemoteApplication>( visibleList );
-				return tmp;
+				return new List<RemoteApplication>( visibleList );
 			}
 		}
 
@@ -317,8 +316,7 @@ namespace HMI.Utils
 		{
 			lock( favoriteList )
 			{
-				var tmp = new List<RemoteApplication>( favoriteList );
-				return tmp;
+				return new List<RemoteApplication>( favoriteList );
 			}
 		}
 

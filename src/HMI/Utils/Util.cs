@@ -173,7 +173,7 @@ namespace HMI.Utils
 
 		public static string Spaces(int numSpaces)
 		{
-			return new String((char)0x20, numSpaces);
+			return new String(' ', numSpaces);
 		}
 
 		/// <summary>
