@@ -456,7 +456,7 @@ namespace RemoteViewer.Protocol
 			if (responseID != INITIALIZE_RESPONSE_ID)
 				throw new ProtocolException(ProtocolError.ProtocolError);
 
-			mServerVersion = (ushort)buffer.DecodeUshort(ByteOrder);
+			mServerVersion = buffer.DecodeUshort(ByteOrder);
 			CheckVersionNumber(mServerVersion);
 
 			int initializeResult = buffer.DecodeUshort(ByteOrder);
@@ -478,7 +478,7 @@ namespace RemoteViewer.Protocol
 				}
 			}
 			int serverCapabilities = buffer.DecodeUshort(ByteOrder);
-			encryptionKey = (ulong)buffer.DecodeUlong(ByteOrder);
+			encryptionKey = buffer.DecodeUlong(ByteOrder);
 
 			if (serverCapabilities == LOGIN_REQUIRED)
 			{

@@ -21,7 +21,6 @@ namespace RemoteViewer.Protocol
 		{
 			ByteOrder ByteOrder = ByteOrder.LittleEndian;
 			DataBuffer buffer = new DataBuffer(TOUCH_REQUEST_LENGTH);
-			ProtocolStream ProtocolStream = stream;
 
 			// send Touch Event
 			buffer.EncodeUshort(TOUCH_REQUEST_ID, ByteOrder);
@@ -33,7 +32,7 @@ namespace RemoteViewer.Protocol
 			buffer.EncodeUshort((ushort)X, ByteOrder);
 			buffer.EncodeUshort((ushort)Y, ByteOrder);
 
-			ProtocolStream.WriteBytes(buffer); 
+			stream.WriteBytes(buffer);
 		}
 
 		protected static ushort

@@ -285,14 +285,14 @@ namespace RemoteViewer.Protocol
 			// Check if we are on the first scanline. If yes, set to black
 			if (currByteOffset < NumBytesPerScanline)
 			{
-				int a = (NumBytesPerScanline - currByteOffset) / NumBytesPerPixel;
-				a = Math.Min(a, numPixels);
+				int blackPixels = (NumBytesPerScanline - currByteOffset) / NumBytesPerPixel;
+				blackPixels = Math.Min(blackPixels, numPixels);
 
 				// Set pixels to zero
-				ZeroPixels(a);
+				ZeroPixels(blackPixels);
 
 				// Copy remaining pixels, if any
-				numPixels -= a;
+				numPixels -= blackPixels;
 				if (numPixels == 0)
 				{
 					return;
