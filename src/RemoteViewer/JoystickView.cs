@@ -301,7 +301,7 @@ namespace RemoteViewer
                 cY = d / 2;
 
                 bgRadius = (dimX / 2 - innerPadding);
-                handleRadius = (int)(((float)d) * 0.25);
+                handleRadius = (int)(d * 0.25);
                 handleInnerBoundaries = handleRadius;
 
                 // The handle centre may travel at most one handle radius less than half the
@@ -502,8 +502,8 @@ namespace RemoteViewer
 			//
 			// calc "unit" cartesian (physical) coordinates
 			//
-			cartX = (int)(((float)touchX/movementRadius)*(movementRange));
-			cartY = (int)(((float)touchY/movementRadius)*(movementRange));
+			cartX = (int)((touchX/movementRadius)*(movementRange));
+			cartY = (int)((touchY/movementRadius)*(movementRange));
 			
 			// radial version
             radial = Math.Sqrt((float)(cartX * cartX + cartY * cartY));

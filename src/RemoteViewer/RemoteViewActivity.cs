@@ -689,7 +689,7 @@ namespace RemoteViewer
             loginDialog.SetView(v);
             loginDialog.SetIcon(Android.Resource.Drawable.IcDialogInfo);            
             loginDialog.SetCanceledOnTouchOutside(false);
-            loginDialog.SetButton(mContext.GetString(Android.Resource.String.Ok), (param0, param1) =>
+            loginDialog.SetButton(mContext.GetString(Android.Resource.String.Ok), (sender, e) =>
             {
                 // Need to transit to "connecting" state. Otherwise, the app will go to termination while waiting for login.
                 lock (mApp.GeniusProtocol)
@@ -702,7 +702,7 @@ namespace RemoteViewer
                
                 loginDialog.SetOnDismissListener(new LoginOnDismissListener(mContext, false));
             });
-            loginDialog.SetButton2(mContext.GetString(Android.Resource.String.Cancel), (param0, param1) =>
+            loginDialog.SetButton2(mContext.GetString(Android.Resource.String.Cancel), (sender, e) =>
             {
                 loginDialog.SetOnDismissListener(new LoginOnDismissListener(mContext, true));
             });
@@ -793,7 +793,7 @@ namespace RemoteViewer
 
             for (int src = 0; src < data.Length; src++)
             {
-                argbBytes[dst + 3] = (byte)255;
+                argbBytes[dst + 3] = 255;
                 argbBytes[dst + 2] =
                 argbBytes[dst + 1] =
                 argbBytes[dst] = data[src];
@@ -844,7 +844,7 @@ namespace RemoteViewer
                     mArgbBuffer[dst] = data[src];
                     mArgbBuffer[dst + 1] = data[src + 1];
                     mArgbBuffer[dst + 2] = data[src + 2];
-                    mArgbBuffer[dst + 3] = (byte)255;
+                    mArgbBuffer[dst + 3] = 255;
                 }
 
                 var buffer = Java.Nio.ByteBuffer.Wrap(mArgbBuffer);
@@ -1120,7 +1120,7 @@ namespace RemoteViewer
         {
             progressDialog = new ProgressDialog(mContext);
             progressDialog.SetMessage(GetString(Resource.String.connecting));
-            progressDialog.SetButton(GetString(Android.Resource.String.Cancel), (object param0, DialogClickEventArgs param1) =>
+            progressDialog.SetButton(GetString(Android.Resource.String.Cancel), (object sender, DialogClickEventArgs e) =>
             {
                 mApp.StopGeniusProtocol(this);
                 mApp.DestroyGeniusProtocol();

@@ -59,8 +59,7 @@ namespace RemoteViewer
                 RequestedOrientation = ScreenOrientation.Portrait;
             }
 			
-			ThreadStart pausthread = new ThreadStart(splashPauseThread);
-			Thread screenPause = new Thread(pausthread);
+			Thread screenPause = new Thread(new ThreadStart(splashPauseThread));
 			screenPause.Start();
 		}
 	}
